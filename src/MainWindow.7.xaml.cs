@@ -1,0 +1,276 @@
+using System.IO;
+using System.Net.Http;
+using System.Runtime.InteropServices;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using Microsoft.Win32;
+using MonoTorrent.Client;
+using TorrentClient.Models;
+using TorrentClient.Services;
+using FileDialog = Microsoft.Win32.OpenFileDialog;
+using Path = System.IO.Path;
+using WpfDragDrop = System.Windows.DragDrop;
+using WpfDataFormats = System.Windows.DataFormats;
+using WpfDragDropEffects = System.Windows.DragDropEffects;
+using WpfDragEventArgs = System.Windows.DragEventArgs;
+
+namespace TorrentClient
+{
+    public partial class MainWindow : Window
+    {
+        private enum TorrentFilter
+        {
+            All,
+            Downloading,
+            Active,
+            Completed
+        }
+
+        /// <summary>
+        /// Inserts the item, runs the session's preflight and marks the result. On cancellation or
+        /// failure the item is taken out of the list again. The takeover attempt for downloadId is
+        /// always released in the finally block, so a later attempt with the same id can proceed.
+        /// </summary>
+        private async Task PrepareBrowserDownloadCoreAsync(
+            int downloadId,
+            BrowserHttpDownloadSession session,
+            DirectDownloadItem item,
+            CancellationToken cancellationToken)
+        {
+            // Awaited so the item is already in the list before any progress or preflight callback
+            // tries to update it.
+            await Dispatcher.InvokeAsync(() =>
+            {
+                DirectDownloadCollection.Insert(0, item);
+                UpdateDirectTransferStatusCapsule();
+                StatusText.Text = $"Connecting to browser download: {item.FileName}";
+            }).Task;
+
+            try
+            {
+                try
+                {
+                    await session.RunAsync(ReportDownloadProgress, cancellationToken, () =>
+                    {
+                        // Fire-and-forget because this callback runs on the session's thread and
+                        // must not block it while waiting on the UI.
+                        _ = Dispatcher.InvokeAsync(() =>
+                        {
+                            item.StatusCategory = "Preflight";
+                            item.Status = "Preflighting";
+                            item.SpeedText = "–";
+                            UpdateDirectTransferStatusCapsule();
+                            StatusText.Text = $"Preflight checking: {item.FileName}";
+                        });
+                    });
+                    await Dispatcher.InvokeAsync(() =>
+                    {
+                        item.StatusCategory = "Preflight";
+                        item.Status = "Preflight passed";
+                        item.RemainingText = "Ready to download";
+                        item.SpeedText = "0 B/s";
+                        UpdateDirectTransferStatusCapsule();
+                        StatusText.Text = $"Preflight passed: {item.FileName}";
+                    }).Task;
+                }
+                catch (OperationCanceledException)
+                {
+                    await Dispatcher.InvokeAsync(() =>
+                    {
+                        item.StatusCategory = "Preflight";
+                        item.Status = "Preflight cancelled";
+                        item.RemainingText = "Preflight cancelled before download";
+                        item.SpeedText = "0 B/s";
+                        // A cancelled preflight leaves no row behind, so the status text is the
+                        // only trace of it.
+                        DirectDownloadCollection.Remove(item);
+                        UpdateDirectTransferStatusCapsule();
+                        StatusText.Text = $"Preflight cancelled: {item.FileName}";
+                    }).Task;
+                }
+                catch (Exception ex)
+                {
+                    await Dispatcher.InvokeAsync(() =>
+                    {
+                        item.StatusCategory = "Preflight";
+                        item.Status = "Preflight failed";
+                        item.RemainingText = ex.Message;
+                        item.SpeedText = "0 B/s";
+                        DirectDownloadCollection.Remove(item);
+                        UpdateDirectTransferStatusCapsule();
+                        StatusText.Text = $"Preflight failed: {ex.Message}";
+                    }).Task;
+                }
+            }
+            finally
+            {
+                // Refreshes the capsule on every exit path, including when the catch handlers
+                // themselves throw.
+                await Dispatcher.InvokeAsync(() => UpdateDirectTransferStatusCapsule()).Task;
+                lock (_browserTakeoverLock)
+                {
+                    _browserTakeoverAttempts.Remove(downloadId);
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shutdown order matters: browser transfers are cancelled and drained before torrent state
+        /// is saved, torrents are stopped before the engine, and the window is closed last whatever
+        /// fails.
+        /// </summary>
+        private async Task CleanQuitAsync()
+        {
+            try
+            {
+                StatusText.Text = "Cleaning up browser downloads...";
+                Task[] browserPendingTasks;
+                // Cancellation and disposal happen under the lock so no new takeover can register
+                // between the cancel and the snapshot of pending tasks.
+                lock (_browserTakeoverLock)
+                {
+                    foreach (var cancellation in _browserCommitCancellation.Values)
+                    {
+                        try { cancellation.Cancel(); } catch { }
+                    }
+
+                    foreach (var cancellation in _browserTransferCancellation.Values)
+                    {
+                        try { cancellation.Cancel(); } catch { }
+                    }
+
+                    foreach (var prepared in _preparedBrowserDownloads.Values)
+                    {
+                        try { prepared.Session?.Dispose(); } catch { }
+                    }
+
+                    _preparedBrowserDownloads.Clear();
+                    // Pending tasks are copied into an array so they can be awaited outside the
+                    // lock. Waiting while holding it could block the very completions being
+                    // awaited.
+                    browserPendingTasks = _browserCommitCompletions.Values.Select(x => x.Task)
+                        .Concat(_browserTransferCompletions.Values.Select(x => x.Task)).ToArray();
+                }
+                if (browserPendingTasks.Length > 0)
+                {
+                    // Waits at most 10 seconds. A timeout or faulted task is swallowed so shutdown
+                    // still goes on.
+                    try { await Task.WhenAll(browserPendingTasks).WaitAsync(TimeSpan.FromSeconds(10)); } catch { }
+                }
+                // Sessions prepared while the wait was running would otherwise be left undisposed,
+                // so the cleanup is run a second time.
+                lock (_browserTakeoverLock)
+                {
+                    foreach (var prepared in _preparedBrowserDownloads.Values)
+                    {
+                        try { prepared.Session?.Dispose(); } catch { }
+                    }
+
+                    _preparedBrowserDownloads.Clear();
+                }
+
+                StatusText.Text = "Saving torrent state...";
+                await SaveTorrentListAsync();
+
+                StatusText.Text = "Stopping torrents...";
+                // Iterates a copy so the loop is unaffected if _torrents changes during the
+                // awaited stops.
+                foreach (var item in _torrents.ToList())
+                {
+                    try
+                    {
+                        if (item.Manager.State != TorrentState.Stopped)
+                        {
+                            // Each stop is capped at 3 seconds, so one stuck torrent cannot stall
+                            // exit indefinitely.
+                            await item.Manager.StopAsync(TimeSpan.FromSeconds(3));
+                        }
+                    }
+                    catch
+                    {
+                        // Silently catch at end of session
+                    }
+                }
+
+                StatusText.Text = "Stopping engine...";
+                if (_torrentService != null)
+                {
+                    try
+                    {
+                        await _torrentService.StopAsync();
+                    }
+                    catch
+                    {
+                        // Silently catch at end of session
+                    }
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                // Queued rather than called directly so Close runs after this method has unwound,
+                // even if an earlier step threw.
+                _ = Dispatcher.BeginInvoke(() => Close());
+            }
+        }
+
+        /// <summary>
+        /// The flag is set before the first await, so a second call on the UI thread while one is
+        /// in progress returns at once.
+        /// </summary>
+        private async Task HandleRatingPromptAsync()
+        {
+            if (_ratingPromptShowing)
+            {
+                return;
+            }
+
+            _ratingPromptShowing = true;
+            try
+            {
+                var settings = await _settingsService.LoadAsync();
+                var now = DateTime.Now;
+                var snoozed = settings.RatingPopupSnoozedUntil.HasValue && now < settings.RatingPopupSnoozedUntil.Value;
+                // A store click suppresses the prompt for 30 days. For example, a click at noon on
+                // day 0 allows the next prompt from noon on day 30.
+                var recentlyClicked = settings.RatingPromptLastClicked.HasValue && now < settings.RatingPromptLastClicked.Value.AddDays(30);
+                if (snoozed || recentlyClicked)
+                {
+                    return;
+                }
+
+                // The show time is saved before the modal opens, so it is recorded even if the app
+                // exits while the dialog is up.
+                settings.RatingPromptLastShown = now;
+                await _settingsService.SaveAsync(settings);
+
+                var ratingDialog = new RateAppWindow
+                {
+                    Owner = this
+                };
+                ratingDialog.ShowDialog();
+                if (ratingDialog.SnoozeRequested)
+                {
+                    settings.RatingPopupSnoozedUntil = DateTime.Now.AddDays(7);
+                    await _settingsService.SaveAsync(settings);
+                }
+                else if (ratingDialog.RateRequested)
+                {
+                    settings.RatingPromptLastClicked = DateTime.Now;
+                    // The snooze is cleared on rate so that only the 30-day click window governs
+                    // the next prompt.
+                    settings.RatingPopupSnoozedUntil = null;
+                    await _settingsService.SaveAsync(settings);
+                    await Windows.System.Launcher.LaunchUriAsync(new Uri("ms-windows-store://review/?ProductId=YOUR_STORE_PRODUCT_ID"));
+                }
+            }
+            finally
+            {
+                _ratingPromptShowing = false;
+            }
+        }
+    }
+}
