@@ -14,7 +14,6 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
-using ReusableTasks;
 using CommunityToolkit.WinUI.Notifications;
 using MonoTorrent;
 using MonoTorrent.Client;

@@ -3,7 +3,6 @@ using Microsoft.Web.WebView2.Core;
 using MonoTorrent;
 using MonoTorrent.BEncoding;
 using MonoTorrent.Client;
-using MonoTorrent.Client.Modes;
 using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
