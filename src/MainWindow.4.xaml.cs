@@ -21,6 +21,7 @@ using MonoTorrent.Client;
 using WF = System.Windows.Forms;
 using TorrentClient.Models;
 using TorrentClient.Services;
+using static TorrentClient.Services.BrowserHttpDownloadService;
 
 namespace TorrentClient;
 
@@ -539,44 +540,6 @@ public partial class MainWindow : Window
             session?.Dispose();
             return false;
         }
-    }
-
-    private static string SanitizeSuggestedFileName(string rawName)
-    {
-        // Only the last path segment is kept, with either slash style, and invalid characters
-        // become underscores. For example, "a/b\c:.txt" becomes "c_.txt". An empty result becomes
-        // "download".
-        var name = rawName.Replace('\\', '/').Split('/').LastOrDefault()?.Trim() ?? "download";
-        foreach (var c in Path.GetInvalidFileNameChars())
-            name = name.Replace(c, '_');
-        return string.IsNullOrWhiteSpace(name) ? "download" : name;
-    }
-
-    private static string? GetSuggestedFileNameFromUrls(string? finalUrl, string url)
-    {
-        // The final URL is tried before the original. A null or relative candidate is skipped.
-        foreach (var candidate in new[] { finalUrl, url })
-        {
-            if (!Uri.TryCreate(candidate, UriKind.Absolute, out var uri)) continue;
-
-            // The last path segment is unescaped: "/files/report%20v2.pdf" gives "report v2.pdf".
-            // A segment without a dot, or ending in ".php", is treated as a script, not a file
-            // name, and the query string is checked instead.
-            var segment = Uri.UnescapeDataString(uri.AbsolutePath.Split('/').LastOrDefault() ?? "")
-                .Trim();
-            if (!string.IsNullOrWhiteSpace(segment) &&
-                segment.Contains('.') &&
-                !segment.EndsWith(".php", StringComparison.OrdinalIgnoreCase))
-            {
-                return Path.GetFileName(segment);
-            }
-
-            var queryName = TryExtractFileNameFromQuery(candidate);
-            if (!string.IsNullOrWhiteSpace(queryName))
-                return queryName;
-        }
-
-        return null;
     }
 
     public async Task<bool> CommitBrowserDownloadAsync(int downloadId)

@@ -19,6 +19,7 @@ using MonoTorrent;
 using MonoTorrent.Client;
 using TorrentClient.Models;
 using TorrentClient.Services;
+using static TorrentClient.Services.BrowserHttpDownloadService;
 using Window = System.Windows.Window;
 
 namespace TorrentClient
@@ -336,37 +337,6 @@ namespace TorrentClient
             {
                 StatusText.Text = "Browser fallback error: " + ex.Message;
                 return false;
-            }
-        }
-
-        /// <summary>
-        /// Returns folder\fileName if it is free. Otherwise it appends " (n)" before the extension,
-        /// starting at 1. For example, "a.mp4" becomes "a (1).mp4", then "a (2).mp4". The check and
-        /// the later creation are not atomic.
-        /// </summary>
-        private static string GetUniqueDestinationPath(string folder, string fileName)
-        {
-            string path = Path.Combine(folder, fileName);
-
-            if (!File.Exists(path))
-            {
-                return path;
-            }
-
-            string baseName = Path.GetFileNameWithoutExtension(fileName);
-            string extension = Path.GetExtension(fileName);
-            int number = 1;
-
-            while (true)
-            {
-                path = Path.Combine(folder, $"{baseName} ({number}){extension}");
-
-                if (!File.Exists(path))
-                {
-                    return path;
-                }
-
-                number++;
             }
         }
 

@@ -484,8 +484,8 @@ namespace TorrentClient
                     item.Url,
                     directory,
                     item.Referrer,
-                    fileName: fileName,
-                    resumeFilePath: destinationPath);
+                    preferredFileName: fileName,
+                    resumeExistingPath: destinationPath);
 
                 item.ResumeAllTorrentTransfer();
 

@@ -224,6 +224,25 @@ namespace TorrentClient.Models
         public List<string> SelectedFiles { get; set; } = new();
     }
 
+    public class SavedManagedHttpDownload
+    {
+        public string Url { get; set; } = string.Empty;
+
+        public string? Referrer { get; set; }
+
+        public string? PageUrl { get; set; }
+
+        public string DestinationPath { get; set; } = string.Empty;
+
+        public long DownloadedBytes { get; set; }
+
+        public long? TotalBytes { get; set; }
+
+        public string Status { get; set; } = string.Empty;
+
+        public string? Error { get; set; }
+    }
+
     public class AppSettings
     {
         public string DefaultDownloadFolder { get; set; } =

@@ -934,6 +934,25 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
         try { if (File.Exists(path)) File.Delete(path); } catch { }
     }
 
+    /// <summary>
+    /// True when the file starts like MPEG-TS: the sync byte 0x47 at offsets 0 and 188, and at 376
+    /// when the file is that long. A missing or unreadable file gives false.
+    /// </summary>
+    internal static bool IsLikelyMpegTsFile(string path)
+    {
+        try
+        {
+            using var stream = File.OpenRead(path);
+            var header = new byte[377];
+            var read = stream.ReadAtLeast(header, header.Length, throwOnEndOfStream: false);
+            return read > 188 && header[0] == 0x47 && header[188] == 0x47 && (read <= 376 || header[376] == 0x47);
+        }
+        catch
+        {
+            return false;
+        }
+    }
+
     private async Task<(byte[] Payload, bool RateLimited)> DownloadSingleHlsSegmentAsync(
         HlsMediaSegment segment,
         int index,
