@@ -7,12 +7,14 @@ namespace TorrentClient.Services
 {
     public class AdService
     {
-        private const string AdsUrl = "https://ads.example/ads.json";
+        private readonly string _adsUrl;
 
         private readonly HttpClient _httpClient;
 
-        public AdService()
+        public AdService(string adsUrl = "https://ads.example/ads.json")
         {
+            _adsUrl = adsUrl;
+
             _httpClient = new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(10)
@@ -29,7 +31,7 @@ namespace TorrentClient.Services
         {
             try
             {
-                var json = await _httpClient.GetStringAsync(AdsUrl);
+                var json = await _httpClient.GetStringAsync(_adsUrl);
 
                 return JsonSerializer.Deserialize<AdConfiguration>(
                     json,

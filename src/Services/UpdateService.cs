@@ -20,7 +20,7 @@ namespace TorrentClient.Services
     public sealed class UpdateService
     {
         // Discovery endpoint. Update downloads are only accepted over HTTPS.
-        private const string UpdateUrl = "https://updates.example/update.json";
+        private readonly string _updateUrl;
 
         private static readonly System.Net.Http.HttpClient Http;
         private static readonly JsonSerializerOptions JsonOptions;
@@ -44,11 +44,16 @@ namespace TorrentClient.Services
             };
         }
 
+        public UpdateService(string updateUrl = "https://updates.example/update.json")
+        {
+            _updateUrl = updateUrl;
+        }
+
         public async Task<UpdateInfo?> CheckForUpdateAsync(string currentVersion, CancellationToken cancellationToken = default)
         {
             try
             {
-                string requestUrl = UpdateUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                string requestUrl = _updateUrl + "?t=" + DateTimeOffset.UtcNow.ToUnixTimeSeconds();
                 using System.Net.Http.HttpResponseMessage response = await Http.GetAsync(requestUrl, cancellationToken).ConfigureAwait(false);
                 if (!response.IsSuccessStatusCode)
                 {
