@@ -272,5 +272,42 @@ namespace TorrentClient
                 _ratingPromptShowing = false;
             }
         }
+
+        private async void AddTorrent_Click(object sender, RoutedEventArgs e)
+        {
+            var dialog = new FileDialog
+            {
+                Filter = "Torrent files (*.torrent)|*.torrent",
+                Multiselect = true
+            };
+
+            if (dialog.ShowDialog(this) != true)
+                return;
+
+            foreach (var path in dialog.FileNames)
+                await AddTorrentFileFromExternalAsync(path);
+        }
+
+        private void Window_DragOver(object sender, WpfDragEventArgs e)
+        {
+            e.Effects = GetDroppedTorrentFiles(e).Length > 0 ? WpfDragDropEffects.Copy : WpfDragDropEffects.None;
+            e.Handled = true;
+        }
+
+        private async void Window_Drop(object sender, WpfDragEventArgs e)
+        {
+            foreach (var path in GetDroppedTorrentFiles(e))
+                await AddTorrentFileFromExternalAsync(path);
+        }
+
+        private static string[] GetDroppedTorrentFiles(WpfDragEventArgs e)
+        {
+            if (e.Data.GetData(WpfDataFormats.FileDrop) is not string[] files)
+                return Array.Empty<string>();
+
+            return files
+                .Where(f => string.Equals(Path.GetExtension(f), ".torrent", StringComparison.OrdinalIgnoreCase))
+                .ToArray();
+        }
     }
 }
