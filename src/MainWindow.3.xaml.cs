@@ -162,7 +162,7 @@ namespace TorrentClient
                         if (_completedTorrentsSinceRatingCheck >= 5)
                         {
                             _completedTorrentsSinceRatingCheck = 0;
-                            _ = ShowRatingPromptAsync();
+                            _ = HandleRatingPromptAsync();
                         }
                     }
                 }
@@ -188,7 +188,7 @@ namespace TorrentClient
 
                 if (hasIdentity)
                 {
-                    new CommunityToolkit.WinUI.Notifications.ToastContentBuilder()
+                    new Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder()
                         .AddText("AllTorrent")
                         .AddText($"Download completed: {torrentName}")
                         .Show();
@@ -277,17 +277,7 @@ namespace TorrentClient
 
                 if (existing != null)
                 {
-                    TorrentGrid.SelectedItem = existing;
-                    TorrentGrid.ScrollIntoView(existing);
-
-                    StatusText.Text = $"Already added: {existing.Name}";
-
-                    MessageBox.Show(
-                        $"This torrent is already added to AllTorrent.\n\n{existing.Name}",
-                        "Torrent Already Added",
-                        MessageBoxButton.OK,
-                        MessageBoxImage.Information);
-
+                    ShowAlreadyAdded(existing);
                     return;
                 }
 
@@ -402,6 +392,20 @@ namespace TorrentClient
 
                 StatusText.Text = "Torrent could not be added.";
             }
+        }
+
+        private void ShowAlreadyAdded(TorrentItem existing)
+        {
+            TorrentGrid.SelectedItem = existing;
+            TorrentGrid.ScrollIntoView(existing);
+
+            StatusText.Text = $"Already added: {existing.Name}";
+
+            MessageBox.Show(
+                $"This torrent is already added to AllTorrent.\n\n{existing.Name}",
+                "Torrent Already Added",
+                MessageBoxButton.OK,
+                MessageBoxImage.Information);
         }
 
         public void ReceiveTorrentFile(string torrentFilePath)

@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 using MonoTorrent;
 using MonoTorrent.Client;
 using TorrentClient.Models;
@@ -80,8 +80,7 @@ namespace TorrentClient
 
                     // This persistent handler stays attached for the life of the WebView. It runs
                     // before the per-call OnDownloadStarting handler, which is added later. The
-                    // per-call handler then overwrites ResultFilePath and DownloadOperation for
-                    // the current download.
+                    // per-call handler then overwrites ResultFilePath for the current download.
                     _fallbackDownloadWebView.CoreWebView2.DownloadStarting += (s, e) =>
                     {
                         string tempPath = Path.Combine(
@@ -100,31 +99,23 @@ namespace TorrentClient
                             return;
                         }
 
-                        item.DownloadOperation = e.DownloadOperation;
                         e.DownloadOperation.StateChanged += (s2, e2) =>
                         {
-                            // BytesReceived and TotalBytesToReceive are unsigned, so they are cast
-                            // to long. TotalBytes is only updated when the server reported a size,
-                            // meaning a value above zero.
-                            item.DownloadedBytes = (long)e.DownloadOperation.BytesReceived;
-                            if (e.DownloadOperation.TotalBytesToReceive > 0)
-                                item.TotalBytes = (long)e.DownloadOperation.TotalBytesToReceive;
-
                             if (e.DownloadOperation.State == Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.InProgress)
                             {
-                                item.Status = "Downloading";
-                                // This shows the cumulative amount received, not a rate. For
-                                // example, 5242880 bytes gives "5.00 MB".
-                                item.DownloadSpeed = $"{(e.DownloadOperation.BytesReceived / 1048576.0):0.00} MB";
+                                // BytesReceived and TotalBytesToReceive are unsigned, so they are
+                                // cast to long. The total is only passed when the server reported
+                                // a size, meaning a value above zero.
+                                item.UpdateAllTorrentProgress(
+                                    (long)e.DownloadOperation.BytesReceived,
+                                    e.DownloadOperation.TotalBytesToReceive > 0 ? (long)e.DownloadOperation.TotalBytesToReceive : null,
+                                    0);
                             }
                             else if (e.DownloadOperation.State == Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Completed)
                             {
-                                item.Status = "Completed";
-                                item.ProgressValue = 100;
-                                item.ProgressText = "100%";
-                                item.DownloadSpeed = "—";
-                                item.Remaining = "Complete";
-                                _ = RefreshLibraryCountsAsync();
+                                item.CompleteAllTorrentTransfer();
+                                _torrentView?.Refresh();
+                                UpdateLibraryCounts();
                                 // The Session of the matching prepared download is disposed before
                                 // its entry is removed. Otherwise the HTTP session would stay open
                                 // after the browser took over.
@@ -134,9 +125,9 @@ namespace TorrentClient
                             }
                             else if (e.DownloadOperation.State == Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Interrupted)
                             {
-                                item.Status = "Error";
-                                item.Error = e.DownloadOperation.InterruptReason.ToString();
-                                _ = RefreshLibraryCountsAsync();
+                                item.FailAllTorrentTransfer(e.DownloadOperation.InterruptReason.ToString());
+                                _torrentView?.Refresh();
+                                UpdateLibraryCounts();
                                 var p = FindMatchingPreparedDownload(e.DownloadOperation.Uri);
                                 if (p?.Session != null) p.Session.Dispose();
                                 _preparedBrowserDownloads.Remove(downloadId);
@@ -226,30 +217,23 @@ namespace TorrentClient
                             return;
                         }
 
-                        item.DownloadOperation = e.DownloadOperation;
-                        item.DestinationPath = tempWebViewFilePath;
-                        item.Status = "Downloading";
-                        item.Error = null;
+                        item.UpdateFromBrowserEvent("created", prepared.Url, tempWebViewFilePath, null, null, "in_progress", null, 0, 0);
 
                         e.DownloadOperation.StateChanged += (_, _) =>
                         {
                             switch (e.DownloadOperation.State)
                             {
                                 case Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.InProgress:
-                                    // An EstimatedEndTime appears once the browser can estimate
-                                    // completion. Until then the item reads "Starting".
-                                    item.Status = e.DownloadOperation.EstimatedEndTime.HasValue
-                                        ? "Downloading"
-                                        : "Starting";
+                                    item.UpdateAllTorrentProgress(
+                                        (long)e.DownloadOperation.BytesReceived,
+                                        e.DownloadOperation.TotalBytesToReceive > 0 ? (long)e.DownloadOperation.TotalBytesToReceive : null,
+                                        0);
                                     _torrentView?.Refresh();
                                     break;
 
                                 case Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Completed:
-                                    item.Status = "Completed";
-                                    item.DestinationPath = tempWebViewFilePath;
-                                    item.ProgressValue = 100;
-                                    item.ProgressText = "100.0%";
-                                    _ = RefreshLibraryCountsAsync();
+                                    item.CompleteAllTorrentTransfer();
+                                    UpdateLibraryCounts();
                                     // TrySet is used because StateChanged can fire more than once.
                                     // Only the first terminal state decides the result.
                                     downloadHandledTcs.TrySetResult(true);
@@ -257,9 +241,8 @@ namespace TorrentClient
                                     break;
 
                                 case Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Interrupted:
-                                    item.Status = "Error";
-                                    item.Error = e.DownloadOperation.InterruptReason.ToString();
-                                    _ = RefreshLibraryCountsAsync();
+                                    item.FailAllTorrentTransfer(e.DownloadOperation.InterruptReason.ToString());
+                                    UpdateLibraryCounts();
                                     downloadHandledTcs.TrySetResult(false);
                                     _torrentView?.Refresh();
                                     break;
@@ -392,54 +375,48 @@ namespace TorrentClient
         {
             // Progress<T> captures the UI SynchronizationContext at construction, so these UI
             // updates run on the dispatcher thread.
-            var progress = new Progress<DownloadProgressSnapshot>(snapshot =>
+            IProgress<(long R, long? T, double S)> progress = new Progress<(long R, long? T, double S)>(snapshot =>
             {
-                item.Status = "Downloading";
-                item.DownloadedBytes = snapshot.DownloadedBytes;
-                item.TotalBytes = snapshot.TotalBytes;
-                // This is a rate taken from BytesPerSecond, even though the label shows only "MB".
-                // For example, 2097152 B/s gives "2.00 MB".
-                item.DownloadSpeed = $"{snapshot.BytesPerSecond / 1048576.0:0.00} MB";
+                item.UpdateAllTorrentProgress(snapshot.R, snapshot.T, snapshot.S);
                 _torrentView?.Refresh();
                 UpdateBrowserDownloadDetails(item);
             });
 
+            // Registered so Pause and Resume reach the running session.
+            _browserActiveSessions[downloadId] = session;
+
             try
             {
-                var result = await session.DownloadAsync(progress, cancellationToken);
+                await session.RunAsync(
+                    (received, total, bytesPerSecond) => progress.Report((received, total, bytesPerSecond)),
+                    cancellationToken,
+                    () => Dispatcher.InvokeAsync(item.SetProcessingState));
 
-                item.Status = "Completed";
-                item.DestinationPath = result.FilePath;
-                item.DownloadedBytes = result.DownloadedBytes;
                 // When the server never sent a length, the received byte count is used as the
                 // total so the progress reads complete.
-                item.TotalBytes = result.TotalBytes ?? result.DownloadedBytes;
-                item.ProgressValue = 100;
-                item.ProgressText = "100.0%";
-                item.DownloadSpeed = "—";
-                item.Remaining = "Complete";
-                
-                await RefreshLibraryCountsAsync();
+                item.CompleteAllTorrentTransfer();
+
+                _torrentView?.Refresh();
+                UpdateLibraryCounts();
 
                 // Playable media opens in the player automatically once the download finishes.
-                if (IsPlayableMediaFile(result.FilePath))
+                if (IsPlayableMediaFile(session.DestinationPath))
                 {
-                    LaunchMediaPlayer(result.FilePath, item.Name);
+                    LaunchMediaPlayer(session.DestinationPath, item.Name);
                 }
             }
             catch (OperationCanceledException)
             {
-                item.Status = "Cancelled";
-                item.DownloadSpeed = "—";
-                item.Error = "Cancelled by user";
-                await RefreshLibraryCountsAsync();
+                // Stop shows a stopped item as paused, so a cancelled run ends the same way.
+                item.PauseAllTorrentTransfer();
+                _torrentView?.Refresh();
+                UpdateLibraryCounts();
             }
             catch (Exception ex)
             {
-                item.Status = "Error";
-                item.DownloadSpeed = "—";
-                item.Error = ex.Message;
-                await RefreshLibraryCountsAsync();
+                item.FailAllTorrentTransfer(ex.Message);
+                _torrentView?.Refresh();
+                UpdateLibraryCounts();
             }
             finally
             {
@@ -448,7 +425,10 @@ namespace TorrentClient
                     _preparedBrowserDownloads.Remove(downloadId);
                     _browserTakeoverAttempts.Remove(downloadId);
                 }
-                
+
+                if (_browserActiveSessions.TryGetValue(downloadId, out var registered) && registered == session)
+                    _browserActiveSessions.Remove(downloadId);
+
                 session.Dispose();
                 _torrentView?.Refresh();
             }
@@ -732,7 +712,7 @@ namespace TorrentClient
                             destinationPath: download.DestinationPath,
                             downloadedBytes: downloadedBytes,
                             totalBytes: download.TotalBytes,
-                            status: download.Status,
+                            savedStatus: download.Status,
                             error: download.Error,
                             referrer: download.Referrer,
                             pageUrl: download.PageUrl);

@@ -41,7 +41,7 @@ namespace TorrentClient;
 
 public partial class MainWindow : System.Windows.Window
 {
-    private async Task CheckForUpdatesAsync()
+    private async Task CheckForStoreUpdatesAsync()
     {
         // Any failure, such as the package identity being unavailable or the store query failing,
         // ends the check without prompting.

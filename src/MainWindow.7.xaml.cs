@@ -42,63 +42,52 @@ namespace TorrentClient
             // tries to update it.
             await Dispatcher.InvokeAsync(() =>
             {
-                DirectDownloadCollection.Insert(0, item);
-                UpdateDirectTransferStatusCapsule();
-                StatusText.Text = $"Connecting to browser download: {item.FileName}";
+                _browserDownloads.Insert(0, item);
+                UpdateLibraryCounts();
+                StatusText.Text = $"Connecting to browser download: {item.Name}";
             }).Task;
 
             try
             {
                 try
                 {
-                    await session.RunAsync(ReportDownloadProgress, cancellationToken, () =>
+                    await session.RunAsync((r, t, s) => Dispatcher.InvokeAsync(() => item.UpdateAllTorrentProgress(r, t, s)), cancellationToken, () =>
                     {
                         // Fire-and-forget because this callback runs on the session's thread and
                         // must not block it while waiting on the UI.
                         _ = Dispatcher.InvokeAsync(() =>
                         {
-                            item.StatusCategory = "Preflight";
-                            item.Status = "Preflighting";
-                            item.SpeedText = "–";
-                            UpdateDirectTransferStatusCapsule();
-                            StatusText.Text = $"Preflight checking: {item.FileName}";
+                            item.SetProcessingState();
+                            UpdateLibraryCounts();
+                            StatusText.Text = $"Preflight checking: {item.Name}";
                         });
                     });
                     await Dispatcher.InvokeAsync(() =>
                     {
-                        item.StatusCategory = "Preflight";
-                        item.Status = "Preflight passed";
-                        item.RemainingText = "Ready to download";
-                        item.SpeedText = "0 B/s";
-                        UpdateDirectTransferStatusCapsule();
-                        StatusText.Text = $"Preflight passed: {item.FileName}";
+                        item.CompleteAllTorrentTransfer();
+                        UpdateLibraryCounts();
+                        StatusText.Text = $"Preflight passed: {item.Name}";
                     }).Task;
                 }
                 catch (OperationCanceledException)
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
-                        item.StatusCategory = "Preflight";
-                        item.Status = "Preflight cancelled";
-                        item.RemainingText = "Preflight cancelled before download";
-                        item.SpeedText = "0 B/s";
+                        item.PauseAllTorrentTransfer();
                         // A cancelled preflight leaves no row behind, so the status text is the
                         // only trace of it.
-                        DirectDownloadCollection.Remove(item);
-                        UpdateDirectTransferStatusCapsule();
-                        StatusText.Text = $"Preflight cancelled: {item.FileName}";
+                        _browserDownloads.Remove(item);
+                        UpdateLibraryCounts();
+                        StatusText.Text = $"Preflight cancelled: {item.Name}";
                     }).Task;
                 }
                 catch (Exception ex)
                 {
                     await Dispatcher.InvokeAsync(() =>
                     {
-                        item.StatusCategory = "Preflight";
-                        item.Status = "Preflight failed";
-                        item.RemainingText = ex.Message;
-                        item.SpeedText = "0 B/s";
-                        DirectDownloadCollection.Remove(item);
-                        UpdateDirectTransferStatusCapsule();
+                        item.FailAllTorrentTransfer(ex.Message);
+                        _browserDownloads.Remove(item);
+                        UpdateLibraryCounts();
                         StatusText.Text = $"Preflight failed: {ex.Message}";
                     }).Task;
                 }
@@ -107,7 +96,7 @@ namespace TorrentClient
             {
                 // Refreshes the capsule on every exit path, including when the catch handlers
                 // themselves throw.
-                await Dispatcher.InvokeAsync(() => UpdateDirectTransferStatusCapsule()).Task;
+                await Dispatcher.InvokeAsync(() => UpdateLibraryCounts()).Task;
                 lock (_browserTakeoverLock)
                 {
                     _browserTakeoverAttempts.Remove(downloadId);

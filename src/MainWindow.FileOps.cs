@@ -195,6 +195,16 @@ namespace TorrentClient
             // engine is still bringing the torrent up.
             bool isRunning = state is TorrentState.Downloading or TorrentState.Seeding or TorrentState.Starting;
 
+            // The queue starts and stops torrents by the saved WasRunning flag, so each action
+            // below records it as the toolbar buttons do.
+            async Task SaveWasRunningAsync(bool wasRunning)
+            {
+                var savedTorrent = _savedTorrents.FirstOrDefault(x => x.Name == capturedTorrent.Name);
+                if (savedTorrent != null)
+                    savedTorrent.WasRunning = wasRunning;
+                await SaveTorrentListAsync();
+            }
+
             // Start/Resume button
             var start = new MenuItem { Header = "▶  Start / Resume", IsEnabled = !isRunning };
             start.Click += async (_, _) =>
@@ -202,6 +212,7 @@ namespace TorrentClient
                 try
                 {
                     await capturedTorrent.Manager.StartAsync();
+                    await SaveWasRunningAsync(true);
                     StatusText.Text = "Resumed: " + capturedTorrent.Name;
                 }
                 catch (Exception ex) { StatusText.Text = ex.Message; }
@@ -214,8 +225,10 @@ namespace TorrentClient
                 try
                 {
                     await capturedTorrent.Manager.PauseAsync();
+                    await SaveWasRunningAsync(false);
                     StatusText.Text = "Paused: " + capturedTorrent.Name;
-                    RefreshGridAfterTorrentChange();
+                    _torrentView?.Refresh();
+                    UpdateLibraryCounts();
                 }
                 catch (Exception ex) { StatusText.Text = ex.Message; }
             };
@@ -227,7 +240,9 @@ namespace TorrentClient
                 try
                 {
                     await capturedTorrent.Manager.StopAsync();
-                    RefreshGridAfterTorrentChange();
+                    await SaveWasRunningAsync(false);
+                    _torrentView?.Refresh();
+                    UpdateLibraryCounts();
                     StatusText.Text = "Stopped: " + capturedTorrent.Name;
                 }
                 catch (Exception ex) { StatusText.Text = ex.Message; }
@@ -278,16 +293,16 @@ namespace TorrentClient
                     // The new state is the opposite of the current flag. It is applied to the
                     // engine first and saved only after that call succeeds.
                     bool newState = !capturedTorrent.IsSequential;
-                    await _torrentService.SetSequentialDownloadAsync(capturedTorrent.Manager, newState);
+                    await _torrentService.SetSequentialModeAsync(capturedTorrent.Manager, newState);
                     var saved = _savedTorrents.FirstOrDefault(x => string.Equals(x.Name, capturedTorrent.Name, StringComparison.OrdinalIgnoreCase) && 
                                                                    string.Equals(x.DownloadPath, capturedTorrent.Manager.SavePath, StringComparison.OrdinalIgnoreCase));
                     if (saved != null)
                     {
-                        saved.IsSequential = newState;
+                        saved.SequentialDownload = newState;
                         await SaveTorrentListAsync();
                     }
                     StatusText.Text = newState ? $"Sequential downloading ON: {capturedTorrent.Name}" : $"Sequential downloading OFF: {capturedTorrent.Name}";
-                    capturedTorrent.NotifyMetricsChanged();
+                    capturedTorrent.IsSequential = newState;
                 }
                 catch (Exception ex) { StatusText.Text = ex.Message; }
             };
@@ -312,11 +327,11 @@ namespace TorrentClient
 
             // Remove from List
             var removeItem = new MenuItem { Header = "🗑  Remove from List" };
-            removeItem.Click += async (_, _) => await RemoveSelectedTorrentAsync(false);
+            removeItem.Click += async (_, _) => await RemoveTorrentAsync(TorrentGrid.SelectedItem as TorrentItem, false);
 
             // Delete Data & Remove
             var deleteItem = new MenuItem { Header = "✕  Remove and Delete Files", Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(248, 113, 113)) };
-            deleteItem.Click += async (_, _) => await RemoveSelectedTorrentAsync(true);
+            deleteItem.Click += async (_, _) => await RemoveTorrentAsync(TorrentGrid.SelectedItem as TorrentItem, true);
 
             menu.Items.Add(start);
             menu.Items.Add(pause);
@@ -558,7 +573,7 @@ namespace TorrentClient
 
                 // Prefers the first file that is set to download, because files marked
                 // DoNotDownload may not exist on disk.
-                var preferredFile = torrent.Manager.Files.FirstOrDefault(f => f.Priority != MonoTorrent.PiecePriority.DoNotDownload)
+                var preferredFile = torrent.Manager.Files.FirstOrDefault(f => f.Priority != MonoTorrent.Priority.DoNotDownload)
                     ?? torrent.Manager.Files.FirstOrDefault();
 
                 if (preferredFile is not null)

@@ -1,8 +1,10 @@
-using CommunityToolkit.WinUI.Notifications;
+using Microsoft.Toolkit.Uwp.Notifications;
 using Microsoft.Win32;
 using MonoTorrent;
 using MonoTorrent.BEncoding;
 using MonoTorrent.Client;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -10,6 +12,8 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
+using System.Windows.Interop;
 using System.Windows.Threading;
 using TorrentClient.Models;
 using TorrentClient.Services;
@@ -18,6 +22,270 @@ namespace TorrentClient
 {
     public partial class MainWindow : Window
     {
+        private static readonly string ManagedHttpDownloadsFile = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "AllTorrent",
+            "http-downloads.json");
+
+        // The extensions the media player window can open.
+        private static readonly HashSet<string> PlayableMediaExtensions = new(StringComparer.OrdinalIgnoreCase)
+        {
+            ".mp4", ".mkv", ".webm", ".ts", ".m4v", ".mov", ".avi", ".wmv",
+            ".mp3", ".wav", ".flac", ".m4a", ".aac", ".ogg", ".wma", ".aif", ".aiff"
+        };
+
+        private readonly TorrentService _torrentService = new();
+        private readonly AppSettingsService _settingsService = new();
+        private readonly TorrentPersistenceService _persistenceService = new();
+        private readonly UpdateService _updateService = new();
+        private StoreUpdateService? _storeUpdateService;
+        private readonly AdService _adService = new();
+        private readonly BrowserHttpDownloadService _browserHttpDownloadService = new();
+
+        private readonly ObservableCollection<TorrentItem> _torrents = new();
+        private readonly ObservableCollection<DirectDownloadItem> _browserDownloads = new();
+        private readonly ObservableCollection<object> _allDownloads = new();
+        private ICollectionView? _torrentView;
+        private readonly List<SavedTorrent> _savedTorrents = new();
+        private readonly HashSet<string> _completedTorrents = new();
+
+        private readonly object _browserTakeoverLock = new();
+        private readonly Dictionary<int, DirectDownloadItem> _browserDownloadsById = new();
+        private readonly Dictionary<int, PreparedBrowserDownload> _preparedBrowserDownloads = new();
+        private readonly HashSet<int> _browserTakeoverAttempts = new();
+        private readonly Dictionary<int, CancellationTokenSource> _browserTransferCancellation = new();
+        private readonly Dictionary<int, BrowserHttpDownloadSession> _browserActiveSessions = new();
+        private readonly Dictionary<int, CancellationTokenSource> _browserCommitCancellation = new();
+        private readonly Dictionary<int, TaskCompletionSource<bool>> _browserCommitCompletions = new();
+        private readonly Dictionary<int, TaskCompletionSource<bool>> _browserTransferCompletions = new();
+        private Microsoft.Web.WebView2.Wpf.WebView2? _fallbackDownloadWebView;
+
+        private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
+        private System.Windows.Forms.NotifyIcon? _trayIcon;
+        private readonly SemaphoreSlim _saveTorrentListLock = new(1, 1);
+        private readonly TaskCompletionSource<bool> _ready = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+        private string _downloadPath = Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
+            "Downloads");
+        private int _maxActiveDownloads;
+        private TorrentFilter _currentFilter = TorrentFilter.All;
+        private int _completedTorrentsSinceRatingCheck;
+        private bool _queueProcessing;
+        private bool _isClosing;
+        private bool _isExplicitExit;
+        private bool _hasShownTrayBalloon;
+        private bool _ratingPromptShowing;
+
+        /// <summary>
+        /// Completes once start-up has restored the saved lists, whether or not that succeeded;
+        /// the pipe server waits for it before handing a request to this window.
+        /// </summary>
+        public Task ReadyForExternalRequests => _ready.Task;
+
+        /// <summary>
+        /// Kept light: a second instance also builds this window before it shuts down. The real
+        /// start-up runs once the window is loaded.
+        /// </summary>
+        public MainWindow()
+        {
+            InitializeComponent();
+
+            // Both handlers mirror their collection into _allDownloads, so they are attached
+            // before anything is added.
+            _torrents.CollectionChanged += Torrents_CollectionChanged;
+            _browserDownloads.CollectionChanged += BrowserDownloads_CollectionChanged;
+
+            _torrentView = CollectionViewSource.GetDefaultView(_allDownloads);
+            _torrentView.Filter = TorrentFilterPredicate;
+            TorrentGrid.ItemsSource = _torrentView;
+
+            _timer.Tick += RefreshTorrentList;
+
+            ClearDetails();
+            UpdateLibraryCounts();
+            UpdateSelectedLibraryButton();
+
+            Loaded += MainWindow_Loaded;
+        }
+
+        private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= MainWindow_Loaded;
+            CreateTrayIcon();
+
+            var settings = new AppSettings();
+            try
+            {
+                settings = await _settingsService.LoadAsync();
+                if (!string.IsNullOrWhiteSpace(settings.DefaultDownloadFolder))
+                    _downloadPath = settings.DefaultDownloadFolder;
+                Directory.CreateDirectory(_downloadPath);
+                _maxActiveDownloads = settings.MaxActiveDownloads;
+
+                await _torrentService.InitializeAsync(settings.GlobalDownloadLimit, settings.GlobalUploadLimit);
+
+                // The tick saves the managed HTTP list, so the timer starts only after both lists
+                // are restored; started earlier it would overwrite the file with an empty list.
+                await RestoreManagedHttpDownloadsAsync();
+                await RestoreTorrentsAsync();
+                _timer.Start();
+            }
+            catch (Exception ex)
+            {
+                StatusText.Text = "Start-up failed: " + ex.Message;
+            }
+            finally
+            {
+                _ready.TrySetResult(true);
+            }
+
+            if (!string.IsNullOrWhiteSpace(App.PendingMagnetLink))
+            {
+                ReceiveMagnetLink(App.PendingMagnetLink);
+                App.ClearPendingMagnetLink();
+            }
+
+            if (!string.IsNullOrWhiteSpace(App.PendingTorrentFile))
+            {
+                ReceiveTorrentFile(App.PendingTorrentFile);
+                App.ClearPendingTorrentFile();
+            }
+
+            _ = LoadAdvertisementsAsync();
+
+            if (!(settings.UpdatePromptSnoozedUntil > DateTime.Now))
+            {
+                if (HasPackageIdentity())
+                {
+                    try
+                    {
+                        _storeUpdateService = new StoreUpdateService();
+                        _ = CheckForStoreUpdatesAsync();
+                    }
+                    catch
+                    {
+                    }
+                }
+                else
+                {
+                    _ = CheckForUpdatesAsync();
+                }
+            }
+
+            // It runs reg.exe with waits, so it stays off the UI thread.
+            _ = Task.Run(BrowserIntegrationService.EnsureNativeHostRegistered);
+
+            // Written into the Run key by SetStartWithWindows: start hidden in the tray.
+            if (Environment.GetCommandLineArgs().Contains("--minimized", StringComparer.OrdinalIgnoreCase))
+            {
+                ShowInTaskbar = false;
+                Hide();
+            }
+        }
+
+        private static bool HasPackageIdentity()
+        {
+            try
+            {
+                // Package.Current throws when the process has no package identity.
+                _ = Windows.ApplicationModel.Package.Current.Id.Name;
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Closing the window only hides it, so the tray icon is the way back to it and the one
+        /// way to quit.
+        /// </summary>
+        private void CreateTrayIcon()
+        {
+            var menu = new System.Windows.Forms.ContextMenuStrip();
+            menu.Items.Add("Open", null, (_, _) => BringMainWindowToFront());
+            menu.Items.Add("Exit", null, async (_, _) =>
+            {
+                // _isClosing is set before CleanQuitAsync closes the window, so OnClosing takes
+                // its final branch and shuts the application down.
+                _isExplicitExit = true;
+                _isClosing = true;
+                _timer.Stop();
+                await CleanQuitAsync();
+            });
+
+            _trayIcon = new System.Windows.Forms.NotifyIcon
+            {
+                Icon = System.Drawing.Icon.ExtractAssociatedIcon(Environment.ProcessPath!),
+                Text = "AllTorrent",
+                ContextMenuStrip = menu,
+                Visible = true
+            };
+            _trayIcon.DoubleClick += (_, _) => BringMainWindowToFront();
+        }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool SetForegroundWindow(IntPtr hWnd);
+
+        /// <summary>
+        /// Activate alone is refused while another program (the browser) holds the foreground, so
+        /// the window is made topmost for a moment and asked for the foreground directly.
+        /// </summary>
+        private static void ForceWindowToForeground(Window? window)
+        {
+            if (window == null)
+                return;
+
+            bool wasTopmost = window.Topmost;
+            window.Topmost = true;
+            window.Activate();
+            SetForegroundWindow(new WindowInteropHelper(window).Handle);
+            window.Topmost = wasTopmost;
+            window.Focus();
+        }
+
+        /// <summary>
+        /// Only downloads fetched over http or https can be taken over; blob: and data: downloads
+        /// exist only inside the browser.
+        /// </summary>
+        private static bool IsSupportedBrowserCapture(string? url, string? finalUrl, string? filename) =>
+            Uri.TryCreate(string.IsNullOrWhiteSpace(finalUrl) ? url : finalUrl, UriKind.Absolute, out var uri) &&
+            (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
+
+        private static bool IsPlayableMediaFile(string? path) =>
+            !string.IsNullOrWhiteSpace(path) && PlayableMediaExtensions.Contains(Path.GetExtension(path));
+
+        private PreparedBrowserDownload? FindMatchingPreparedDownload(string uri)
+        {
+            lock (_browserTakeoverLock)
+            {
+                return _preparedBrowserDownloads.Values.FirstOrDefault(p => p.Url == uri || p.FinalUrl == uri);
+            }
+        }
+
+        /// <summary>
+        /// Writes the whole saved list. Calls are serialised so two saves never write the file at
+        /// once, and a failed write is left for the next save.
+        /// </summary>
+        private async Task SaveTorrentListAsync()
+        {
+            var snapshot = _savedTorrents.ToList();
+            await _saveTorrentListLock.WaitAsync();
+            try
+            {
+                await _persistenceService.SaveAsync(snapshot);
+            }
+            catch (Exception)
+            {
+            }
+            finally
+            {
+                _saveTorrentListLock.Release();
+            }
+        }
+
         private async void AddMagnet_Click(object sender, RoutedEventArgs e)
         {
             var dialog = new AddMagnetWindow(_downloadPath)
@@ -31,6 +299,16 @@ namespace TorrentClient
             var magnetLink = dialog.MagnetLink;
             var downloadPath = dialog.DownloadLocation;
 
+            await AddMagnetFromLinkAsync(magnetLink, downloadPath);
+        }
+
+        /// <summary>
+        /// The magnet flow after the dialog: metadata, file selection, then the saved list and the
+        /// queue. A link from the command line or the pipe goes to the default download folder.
+        /// </summary>
+        private async Task AddMagnetFromLinkAsync(string magnetLink, string? downloadPath = null)
+        {
+            downloadPath ??= _downloadPath;
             TorrentManager? manager = null;
             TorrentFileSelectionWindow? fileWindow = null;
 
@@ -67,6 +345,16 @@ namespace TorrentClient
                 StatusText.Text = "Adding magnet and retrieving metadata...";
 
                 manager = await _torrentService.AddMagnetAsync(magnetLink, downloadPath);
+
+                // The service returns the existing manager for a magnet already added, which must
+                // not get a second row.
+                var existing = _torrents.FirstOrDefault(item => item.Manager == manager);
+                if (existing != null)
+                {
+                    fileWindow.Close();
+                    ShowAlreadyAdded(existing);
+                    return;
+                }
 
                 // Wire up events to update status
                 manager.TorrentStateChanged += (sender, args) =>
