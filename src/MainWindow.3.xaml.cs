@@ -173,20 +173,8 @@ namespace TorrentClient
         {
             try
             {
-                bool hasIdentity = false;
-                try
-                {
-                    // Reading Package.Current throws when the process has no package identity. In
-                    // that case the code falls back to the tray balloon.
-                    _ = Windows.ApplicationModel.Package.Current.Id.Name;
-                    hasIdentity = true;
-                }
-                catch
-                {
-                    hasIdentity = false;
-                }
-
-                if (hasIdentity)
+                // Without package identity the code falls back to the tray balloon.
+                if (HasPackageIdentity())
                 {
                     new Microsoft.Toolkit.Uwp.Notifications.ToastContentBuilder()
                         .AddText("AllTorrent")
