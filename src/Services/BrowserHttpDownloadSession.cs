@@ -409,6 +409,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
         var buffer = new byte[256 * 1024];
         while (true)
         {
+            await WaitWhilePausedAsync(cancellationToken).ConfigureAwait(false);
             var count = await chunkStream.ReadAsync(buffer.AsMemory(), cancellationToken).ConfigureAwait(false);
             if (count == 0)
             {

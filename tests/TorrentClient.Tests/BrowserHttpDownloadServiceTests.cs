@@ -111,6 +111,37 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         Assert.All(_requests, r => Assert.Equal(("a=1; b=2", "http://127.0.0.1/page", "TestAgent"), (r.Cookie, r.Referer, r.UserAgent)));
     }
 
+    [Fact]
+    public async Task Pause_HoldsParallelRanges_AndResumeFinishesTheSameRun()
+    {
+        var body = RandomBytes(2 * 1024 * 1024 + 3);
+        var serve = Serve(body);
+        var rangesAsked = 0;
+        var allRangesAsked = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        _routes["/files/held.bin"] = context =>
+        {
+            var range = context.Request.Headers["Range"];
+            if (range != null && !range.EndsWith('-') && Interlocked.Increment(ref rangesAsked) == 4) allRangesAsked.TrySetResult();
+            serve(context);
+        };
+        var session = await _service.BeginAsync(_base + "files/held.bin", _folder.FullName, null, CancellationToken.None);
+
+        // Paused before any range is read: every part has its response but must not read it.
+        session.Pause();
+        var reports = new ConcurrentQueue<long>();
+        var run = session.RunAsync((received, _, _) => reports.Enqueue(received));
+        await allRangesAsked.Task.WaitAsync(Bound);
+        // A run that ignored the pause would finish here, as all four ranges are being served.
+        await Task.WhenAny(run, Task.Delay(TimeSpan.FromSeconds(2)));
+        Assert.False(run.IsCompleted);
+        Assert.Empty(reports);
+
+        session.Resume();
+        await run.WaitAsync(Bound);
+        Assert.Equal(body.Length, reports.Max());
+        Assert.Equal(body, File.ReadAllBytes(session.DestinationPath));
+    }
+
     [Theory]
     [InlineData(true)]
     [InlineData(false)]
