@@ -1,6 +1,5 @@
 using System.Collections.Concurrent;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using TorrentClient.Services;
@@ -11,45 +10,26 @@ namespace TorrentClient.Tests;
 public sealed class BrowserHttpDownloadServiceTests : IDisposable
 {
     private static readonly TimeSpan Bound = TimeSpan.FromMinutes(2);
-    private readonly HttpListener _listener = new();
     private readonly ConcurrentDictionary<string, Action<HttpListenerContext>> _routes = new();
     private readonly ConcurrentQueue<(string Path, string? Range, string? Cookie, string? Referer, string? UserAgent)> _requests = new();
     private readonly DirectoryInfo _folder = Directory.CreateTempSubdirectory("http-tests-");
     private readonly BrowserHttpDownloadService _service = new();
-    private readonly string _base;
+    private readonly TestHttpServer _server;
 
     public BrowserHttpDownloadServiceTests()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        _base = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}/";
-        probe.Stop();
-        _listener.Prefixes.Add(_base);
-        _listener.Start();
-        _ = Task.Run(async () =>
+        _server = new TestHttpServer(context =>
         {
-            while (true)
-            {
-                var context = await _listener.GetContextAsync();
-                _ = Task.Run(() =>
-                {
-                    var request = context.Request;
-                    _requests.Enqueue((request.Url!.PathAndQuery, request.Headers["Range"], request.Headers["Cookie"], request.Headers["Referer"], request.UserAgent));
-                    try
-                    {
-                        if (_routes.TryGetValue(request.Url.AbsolutePath, out var route)) route(context);
-                        else context.Response.StatusCode = 404;
-                    }
-                    catch (Exception) { }
-                    finally { try { context.Response.Close(); } catch (Exception) { } }
-                });
-            }
+            var request = context.Request;
+            _requests.Enqueue((request.Url!.PathAndQuery, request.Headers["Range"], request.Headers["Cookie"], request.Headers["Referer"], request.UserAgent));
+            if (_routes.TryGetValue(request.Url.AbsolutePath, out var route)) route(context);
+            else context.Response.StatusCode = 404;
         });
     }
 
     public void Dispose()
     {
-        _listener.Close();
+        _server.Dispose();
         _folder.Delete(true);
     }
 
@@ -97,7 +77,7 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         BrowserHttpDownloadSession session;
         using (var probeCts = new CancellationTokenSource())
         {
-            session = await _service.BeginAsync(_base + "files/data.bin", _folder.FullName, "http://127.0.0.1/page", probeCts.Token, cookies: "a=1; b=2", userAgent: "TestAgent");
+            session = await _service.BeginAsync(_server.Url + "files/data.bin", _folder.FullName, "http://127.0.0.1/page", probeCts.Token, cookies: "a=1; b=2", userAgent: "TestAgent");
             // The probe's token ends with BeginAsync; the transfer must not depend on it.
             probeCts.Cancel();
         }
@@ -124,7 +104,7 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
             if (range != null && !range.EndsWith('-') && Interlocked.Increment(ref rangesAsked) == 4) allRangesAsked.TrySetResult();
             serve(context);
         };
-        var session = await _service.BeginAsync(_base + "files/held.bin", _folder.FullName, null, CancellationToken.None);
+        var session = await _service.BeginAsync(_server.Url + "files/held.bin", _folder.FullName, null, CancellationToken.None);
 
         // Paused before any range is read: every part has its response but must not read it.
         session.Pause();
@@ -152,7 +132,7 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         var path = Path.Combine(_folder.FullName, "big.bin");
         File.WriteAllBytes(path, body[..1_000_000]);
 
-        var session = await _service.BeginAsync(_base + "big.bin", _folder.FullName, preferredFileName: "big.bin", resumeExistingPath: path);
+        var session = await _service.BeginAsync(_server.Url + "big.bin", _folder.FullName, preferredFileName: "big.bin", resumeExistingPath: path);
         var reports = await RunAsync(session);
 
         Assert.Equal(path, session.DestinationPath);
@@ -171,7 +151,7 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         _routes[path.Split('?')[0]] = Serve(Encoding.ASCII.GetBytes("payload"), disposition: disposition, contentType: contentType);
         File.WriteAllText(Path.Combine(_folder.FullName, expected), "existing");
 
-        using var session = await _service.BeginAsync(_base + path.TrimStart('/'), _folder.FullName);
+        using var session = await _service.BeginAsync(_server.Url + path.TrimStart('/'), _folder.FullName);
 
         Assert.Equal(Path.Combine(_folder.FullName, Path.GetFileNameWithoutExtension(expected) + " (1)" + Path.GetExtension(expected)), session.DestinationPath);
     }
@@ -183,10 +163,10 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         var body = Encoding.ASCII.GetBytes("from the fallback");
         _routes["/ok.txt"] = Serve(body);
 
-        var error = await Assert.ThrowsAsync<HttpRequestException>(() => _service.BeginAsync(_base + "denied", _folder.FullName));
+        var error = await Assert.ThrowsAsync<HttpRequestException>(() => _service.BeginAsync(_server.Url + "denied", _folder.FullName));
         Assert.Equal(HttpStatusCode.Forbidden, error.StatusCode);
 
-        var session = await _service.BeginAsync(_base + "missing", _folder.FullName, preferredFileName: "out.txt", fallbackRequestUrl: _base + "ok.txt");
+        var session = await _service.BeginAsync(_server.Url + "missing", _folder.FullName, preferredFileName: "out.txt", fallbackRequestUrl: _server.Url + "ok.txt");
         await RunAsync(session);
         Assert.Equal(body, File.ReadAllBytes(session.DestinationPath));
     }
@@ -226,7 +206,7 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         BrowserHttpDownloadSession session;
         using (var probeCts = new CancellationTokenSource())
         {
-            session = await _service.BeginAsync(_base + "hls/master.m3u8", _folder.FullName, null, probeCts.Token, cookies: "s=1");
+            session = await _service.BeginAsync(_server.Url + "hls/master.m3u8", _folder.FullName, null, probeCts.Token, cookies: "s=1");
             probeCts.Cancel();
         }
         await RunAsync(session);

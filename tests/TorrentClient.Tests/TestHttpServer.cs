@@ -1,15 +1,17 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 
 namespace TorrentClient.Tests
 {
-    /// <summary>Serves one fixed body to every request, on http://127.0.0.1:&lt;free port&gt;/.</summary>
+    /// <summary>
+    /// Hands every request to one handler, each on its own task, on http://127.0.0.1:&lt;free port&gt;/;
+    /// the response is closed after the handler returns or throws.
+    /// </summary>
     internal sealed class TestHttpServer : IDisposable
     {
         private readonly HttpListener _listener = new();
 
-        public TestHttpServer(string body)
+        public TestHttpServer(Action<HttpListenerContext> handle)
         {
             using (var probe = new TcpListener(IPAddress.Loopback, 0))
             {
@@ -18,12 +20,12 @@ namespace TorrentClient.Tests
             }
             _listener.Prefixes.Add(Url);
             _listener.Start();
-            _ = ServeAsync(Encoding.UTF8.GetBytes(body));
+            _ = ServeAsync(handle);
         }
 
         public string Url { get; }
 
-        private async Task ServeAsync(byte[] body)
+        private async Task ServeAsync(Action<HttpListenerContext> handle)
         {
             while (true)
             {
@@ -36,9 +38,12 @@ namespace TorrentClient.Tests
                 {
                     return;
                 }
-                context.Response.ContentType = "application/json";
-                await context.Response.OutputStream.WriteAsync(body);
-                context.Response.Close();
+                _ = Task.Run(() =>
+                {
+                    try { handle(context); }
+                    catch (Exception) { }
+                    finally { try { context.Response.Close(); } catch (Exception) { } }
+                });
             }
         }
 

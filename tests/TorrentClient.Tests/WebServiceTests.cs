@@ -1,3 +1,4 @@
+using System.Net;
 using System.Text;
 using System.Text.Json;
 using TorrentClient.Services;
@@ -7,13 +8,19 @@ namespace TorrentClient.Tests
 {
     public sealed class WebServiceTests
     {
+        private static Action<HttpListenerContext> ServeJson(string json) => context =>
+        {
+            context.Response.ContentType = "application/json";
+            context.Response.OutputStream.Write(Encoding.UTF8.GetBytes(json));
+        };
+
         [Theory]
         [InlineData("2.0.0", "https://downloads.example/setup.exe", true)]
         [InlineData("1.5.0", "https://downloads.example/setup.exe", false)]
         [InlineData("2.0.0", "http://downloads.example/setup.exe", false)]
         public async Task UpdateCheck_OffersOnlyANewerVersionWithAnHttpsDownload(string version, string downloadUrl, bool offered)
         {
-            using var server = new TestHttpServer(JsonSerializer.Serialize(new { version, downloadUrl }));
+            using var server = new TestHttpServer(ServeJson(JsonSerializer.Serialize(new { version, downloadUrl })));
 
             var update = await new UpdateService(server.Url + "update.json").CheckForUpdateAsync("1.5.0");
 
@@ -24,7 +31,7 @@ namespace TorrentClient.Tests
         public async Task Ads_AreReadFromTheServedConfiguration_AndImagesFetchedOnlyOverHttp()
         {
             const string json = """{"top":{"enabled":true,"type":"image","content":"https://ads.example/banner.png","clickUrl":"https://ads.example/offer"}}""";
-            using var server = new TestHttpServer(json);
+            using var server = new TestHttpServer(ServeJson(json));
             var ads = new AdService(server.Url + "ads.json");
 
             var top = (await ads.LoadAdsAsync())?.Top;
