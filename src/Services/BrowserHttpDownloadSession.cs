@@ -228,7 +228,9 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                     // stalled connection is told apart from a user cancel.
                     using var readCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
                     readCts.CancelAfter(TimeSpan.FromSeconds(30));
-                    count = await network.ReadAsync(buffer.AsMemory(0, requestedBytes), readCts.Token).ConfigureAwait(false);
+                    // _input, not the local: a reconnect below replaces it with the new range's
+                    // stream.
+                    count = await _input!.ReadAsync(buffer.AsMemory(0, requestedBytes), readCts.Token).ConfigureAwait(false);
                 }
                 catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && _rangeReconnector != null && expectedBytes != null)
                 {
@@ -680,7 +682,9 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
         try
         {
             using var audioCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
-            // The 25-second limit covers the whole audio transfer, not each read.
+            // The 25-second limit covers opening the audio response. The transfer itself runs as
+            // long as data keeps coming, because a long video's audio takes longer; each read has
+            // its own limit below.
             audioCts.CancelAfter(TimeSpan.FromSeconds(25));
 
             using var audioResp = await _companionAudioFetcher(_companionAudioUri, audioCts.Token).ConfigureAwait(false);
@@ -689,6 +693,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
             var expectedAudioBytes = audioResp.Content.Headers.ContentLength;
             long audioReceived = 0;
             var audioStream = await audioResp.Content.ReadAsStreamAsync(audioCts.Token).ConfigureAwait(false);
+            audioCts.CancelAfter(Timeout.InfiniteTimeSpan);
             try
             {
                 await using var fs = new FileStream(tempAudioPath, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024, true);
@@ -726,8 +731,11 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 await audioStream.DisposeAsync().ConfigureAwait(false);
             }
 
-            // Audio under 512 bytes is not worth merging, so the video is left untouched.
+            // Audio under 512 bytes is not worth merging, and audio cut short of its announced
+            // length would cut the video short too (the merge keeps the shorter stream), so in
+            // both cases the video is left untouched.
             if (!File.Exists(tempAudioPath) || new FileInfo(tempAudioPath).Length < 512) return;
+            if (expectedAudioBytes.HasValue && audioReceived < expectedAudioBytes.Value) return;
 
             var merged = await TryRemuxWithFfmpegAsync(DestinationPath, tempAudioPath, subtitleInputPath, tempMergedPath).ConfigureAwait(false);
             if (merged && File.Exists(tempMergedPath))

@@ -142,6 +142,69 @@ public sealed class BrowserHttpDownloadServiceTests : IDisposable
         Assert.Equal(body, File.ReadAllBytes(path));
     }
 
+    [Fact]
+    public async Task Resume_ReconnectsFromReceivedBytes_WhenRangeEndsEarly()
+    {
+        var body = RandomBytes(3 * 1024 * 1024);
+        var serve = Serve(body);
+        var served = 0;
+        _routes["/cut.bin"] = context =>
+        {
+            if (Interlocked.Increment(ref served) > 1)
+            {
+                serve(context);
+                return;
+            }
+            // The first range ends cleanly after 1 MB, although its Content-Range promises the rest.
+            var response = context.Response;
+            response.StatusCode = 206;
+            response.AddHeader("Content-Range", $"bytes 1000-{body.Length - 1}/{body.Length}");
+            response.SendChunked = true;
+            response.OutputStream.Write(body, 1000, 1_000_000);
+        };
+        var path = Path.Combine(_folder.FullName, "cut.bin");
+        File.WriteAllBytes(path, body[..1000]);
+
+        var session = await _service.BeginAsync(_server.Url + "cut.bin", _folder.FullName, preferredFileName: "cut.bin", resumeExistingPath: path);
+        var reports = await RunAsync(session);
+
+        Assert.Equal(new[] { "bytes=1000-", "bytes=1001000-" }, _requests.Select(r => r.Range));
+        Assert.Equal((body.Length, body.Length), reports[^1]);
+        Assert.Equal(body, File.ReadAllBytes(path));
+    }
+
+    [Fact]
+    public async Task CompanionAudio_CutShortOfItsLength_IsNotMergedOverTheVideo()
+    {
+        // A converter that "merges" into its last argument, so a merge would replace the video.
+        var converter = Path.Combine(AppContext.BaseDirectory, "ffmpeg.exe");
+        File.WriteAllText(converter, "#!/bin/sh\nfor a; do out=$a; done\nhead -c 4096 /dev/zero > \"$out\"\n");
+        File.SetUnixFileMode(converter, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            var video = RandomBytes(2 * 1024 * 1024);
+            var audio = RandomBytes(200_000);
+            _routes["/video.mp4"] = Serve(video);
+            _routes["/audio.m4a"] = context =>
+            {
+                // Half the announced audio, then a stall longer than the session's read limit.
+                context.Response.ContentLength64 = audio.Length;
+                context.Response.OutputStream.Write(audio, 0, audio.Length / 2);
+                context.Response.OutputStream.Flush();
+                Thread.Sleep(TimeSpan.FromSeconds(7));
+            };
+
+            var session = await _service.BeginAsync(_server.Url + "video.mp4", _folder.FullName, audioUrl: _server.Url + "audio.m4a");
+            await RunAsync(session);
+
+            Assert.Equal(video, File.ReadAllBytes(session.DestinationPath));
+        }
+        finally
+        {
+            File.Delete(converter);
+        }
+    }
+
     [Theory]
     [InlineData("/get", "attachment; filename=\"report.pdf\"", null, "report.pdf")]
     [InlineData("/get.php?id=3&filename=clip.mp4", null, null, "clip.mp4")]
