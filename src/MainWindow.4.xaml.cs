@@ -515,7 +515,10 @@ public partial class MainWindow : Window
                         referrer,
                         pageUrl,
                         cookies,
-                        userAgent);
+                        userAgent,
+                        audioUrl,
+                        subtitleUrl,
+                        resumeExistingPath);
                     // The prepared entry now owns the session. Clearing the local keeps the catch
                     // blocks from disposing it.
                     session = null;
@@ -585,7 +588,10 @@ public partial class MainWindow : Window
                     preferredFileName: prepared.FileName,
                     fallbackRequestUrl: prepared.FinalUrl,
                     cookies: prepared.Cookies,
-                    userAgent: prepared.UserAgent), retryTimeout.Token);
+                    userAgent: prepared.UserAgent,
+                    resumeExistingPath: prepared.ResumeExistingPath,
+                    audioUrl: prepared.AudioUrl,
+                    subtitleUrl: prepared.SubtitleUrl), retryTimeout.Token);
             }
             catch (Exception)
             {

@@ -28,9 +28,10 @@ namespace TorrentClient
     {
         /// <summary>
         /// Starts a download through a hidden WebView2 when the direct takeover cannot be used.
-        /// Returns true only when the browser reports Completed within 20 seconds of navigation. It
-        /// returns false on Interrupted, on timeout, or on any exception, and the exception message
-        /// goes to the status bar.
+        /// Returns true once the browser has started the download, within 20 seconds of
+        /// navigation; the item follows it from there, and the finished file is moved to its
+        /// unique path in the download folder. It returns false on timeout or on any exception,
+        /// and the exception message goes to the status bar.
         /// </summary>
         private async Task<bool> StartWebView2ChromiumDownloadAsync(int downloadId, PreparedBrowserDownload prepared)
         {
@@ -42,9 +43,10 @@ namespace TorrentClient
                     prepared.DownloadFolder,
                     prepared.FileName);
 
-                // The WebView is created once and then reused by later fallback downloads. So the
-                // lambdas attached in this block keep the downloadId and prepared of the first
-                // call only.
+                // The WebView is created once and then reused by later fallback downloads, so the
+                // handler attached in this block reads the current call from _fallbackDownload,
+                // not from this first call's parameters.
+                _fallbackDownload = (downloadId, prepared);
                 if (_fallbackDownloadWebView is null)
                 {
                     // A 1x1 control that ignores hit testing and focus. It has to sit in the
@@ -83,18 +85,19 @@ namespace TorrentClient
                     // per-call handler then overwrites ResultFilePath for the current download.
                     _fallbackDownloadWebView.CoreWebView2.DownloadStarting += (s, e) =>
                     {
+                        var (currentId, currentPrepared) = _fallbackDownload;
                         string tempPath = Path.Combine(
                             Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                             "AllTorrent",
                             "WebView2Data",
                             "TempDownloads",
-                            Path.GetFileName(prepared.FileName));
+                            Path.GetFileName(currentPrepared!.FileName));
 
                         Directory.CreateDirectory(Path.GetDirectoryName(tempPath)!);
                         e.ResultFilePath = tempPath;
                         e.Handled = true;
 
-                        if (!_browserDownloadsById.TryGetValue(downloadId, out var item))
+                        if (!_browserDownloadsById.TryGetValue(currentId, out var item))
                         {
                             return;
                         }
@@ -121,7 +124,7 @@ namespace TorrentClient
                                 // after the browser took over.
                                 var p = FindMatchingPreparedDownload(e.DownloadOperation.Uri);
                                 if (p?.Session != null) p.Session.Dispose();
-                                _preparedBrowserDownloads.Remove(downloadId);
+                                _preparedBrowserDownloads.Remove(currentId);
                             }
                             else if (e.DownloadOperation.State == Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Interrupted)
                             {
@@ -130,7 +133,7 @@ namespace TorrentClient
                                 UpdateLibraryCounts();
                                 var p = FindMatchingPreparedDownload(e.DownloadOperation.Uri);
                                 if (p?.Session != null) p.Session.Dispose();
-                                _preparedBrowserDownloads.Remove(downloadId);
+                                _preparedBrowserDownloads.Remove(currentId);
                             }
                         };
                     };
@@ -218,6 +221,9 @@ namespace TorrentClient
                         }
 
                         item.UpdateFromBrowserEvent("created", prepared.Url, tempWebViewFilePath, null, null, "in_progress", null, 0, 0);
+                        // The item follows the download from here on, so the call reports the
+                        // start and does not wait for the whole transfer.
+                        downloadHandledTcs.TrySetResult(true);
 
                         e.DownloadOperation.StateChanged += (_, _) =>
                         {
@@ -232,10 +238,22 @@ namespace TorrentClient
                                     break;
 
                                 case Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.Completed:
+                                    // The finished file leaves the WebView's temp folder for the
+                                    // unique path chosen for it in the download folder; if it
+                                    // cannot move, it stays where it is and the item keeps that
+                                    // path.
+                                    try
+                                    {
+                                        File.Move(tempWebViewFilePath, destinationPath);
+                                        item.UpdateFromBrowserEvent("complete", prepared.Url, destinationPath, null, null, "complete", null, (long)e.DownloadOperation.BytesReceived, (long)(e.DownloadOperation.TotalBytesToReceive ?? 0));
+                                    }
+                                    catch (Exception)
+                                    {
+                                    }
                                     item.CompleteAllTorrentTransfer();
                                     UpdateLibraryCounts();
-                                    // TrySet is used because StateChanged can fire more than once.
-                                    // Only the first terminal state decides the result.
+                                    // TrySet is used because the start has already set the result
+                                    // and StateChanged can fire more than once.
                                     downloadHandledTcs.TrySetResult(true);
                                     _torrentView?.Refresh();
                                     break;
@@ -300,9 +318,9 @@ namespace TorrentClient
                         coreWebView.Navigate(prepared.Url);
                     }
 
-                    // The wait covers both navigation and the whole download, so a download that
-                    // takes longer than 20 seconds ends with an OperationCanceledException. That
-                    // exception is caught below and the method returns false.
+                    // The wait covers navigation until the download starts, so a download that
+                    // has not started within 20 seconds ends with an OperationCanceledException.
+                    // That exception is caught below and the method returns false.
                     using var startTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
                     return await downloadHandledTcs.Task.WaitAsync(startTimeout.Token);
                 }

@@ -59,6 +59,9 @@ namespace TorrentClient
         private readonly Dictionary<int, TaskCompletionSource<bool>> _browserCommitCompletions = new();
         private readonly Dictionary<int, TaskCompletionSource<bool>> _browserTransferCompletions = new();
         private Microsoft.Web.WebView2.Wpf.WebView2? _fallbackDownloadWebView;
+        // The fallback call in progress, which the WebView's one persistent DownloadStarting
+        // handler serves.
+        private (int DownloadId, PreparedBrowserDownload? Prepared) _fallbackDownload;
 
         private readonly DispatcherTimer _timer = new() { Interval = TimeSpan.FromSeconds(1) };
         private System.Windows.Forms.NotifyIcon? _trayIcon;
