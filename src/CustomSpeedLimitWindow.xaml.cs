@@ -88,7 +88,7 @@ namespace TorrentClient
 
         /// <summary>
         /// For example, 1,572,864 bytes displays as "1.5". Values that are zero or negative display
-        /// as "0".
+        /// as "0"; six decimals keep even 1 byte per second from showing as "0" (unlimited).
         /// </summary>
         private static string FormatMegabytesPerSecond(long bytesPerSecond)
         {
@@ -99,7 +99,7 @@ namespace TorrentClient
                 bytesPerSecond / 1024.0 / 1024.0;
 
             return megabytesPerSecond.ToString(
-                "0.##",
+                "0.######",
                 CultureInfo.InvariantCulture);
         }
     }

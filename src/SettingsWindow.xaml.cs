@@ -158,7 +158,7 @@ namespace TorrentClient
                 return;
             }
 
-            HandleBandwidthSelection(DownloadLimitComboBox, "Download");
+            HandleBandwidthSelection(DownloadLimitComboBox, "Download", e.RemovedItems.OfType<ComboBoxItem>().FirstOrDefault());
         }
 
         private void UploadLimitComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -168,10 +168,10 @@ namespace TorrentClient
                 return;
             }
 
-            HandleBandwidthSelection(UploadLimitComboBox, "Upload");
+            HandleBandwidthSelection(UploadLimitComboBox, "Upload", e.RemovedItems.OfType<ComboBoxItem>().FirstOrDefault());
         }
 
-        private void HandleBandwidthSelection(ComboBox comboBox, string limitType)
+        private void HandleBandwidthSelection(ComboBox comboBox, string limitType, ComboBoxItem? previousItem)
         {
             if (comboBox.SelectedItem is not ComboBoxItem item)
             {
@@ -187,14 +187,16 @@ namespace TorrentClient
                 return;
             }
 
-            ShowCustomBandwidthDialog(comboBox, limitType);
+            ShowCustomBandwidthDialog(comboBox, limitType, previousItem);
         }
 
-        private void ShowCustomBandwidthDialog(ComboBox comboBox, string limitType)
+        private void ShowCustomBandwidthDialog(ComboBox comboBox, string limitType, ComboBoxItem? previousItem)
         {
-            // Read before the dialog opens so a cancel can restore the earlier choice, either a
-            // preset or the previous custom value.
-            var currentLimit = GetCurrentLimit(comboBox);
+            // "Custom..." is already selected here, so the earlier choice is read from the item
+            // selected before it: a preset, or else the previous custom value. A cancel restores it.
+            var currentLimit = long.TryParse(previousItem?.Tag?.ToString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out long previousLimit)
+                ? previousLimit
+                : GetCurrentLimit(comboBox);
 
             var dialog = new CustomSpeedLimitWindow($"Global {limitType}", currentLimit)
             {

@@ -120,7 +120,7 @@ namespace TorrentClient
                 return;
             }
 
-            HandleLimitSelection(DownloadLimitComboBox, "Download");
+            HandleLimitSelection(DownloadLimitComboBox, "Download", e.RemovedItems.OfType<ComboBoxItem>().FirstOrDefault());
         }
 
         private void UploadLimitComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -130,14 +130,14 @@ namespace TorrentClient
                 return;
             }
 
-            HandleLimitSelection(UploadLimitComboBox, "Upload");
+            HandleLimitSelection(UploadLimitComboBox, "Upload", e.RemovedItems.OfType<ComboBoxItem>().FirstOrDefault());
         }
 
         /// <summary>
         /// Preset items need no action here; their rate is read from the item Tag only when the
         /// limits are applied.
         /// </summary>
-        private void HandleLimitSelection(ComboBox comboBox, string limitType)
+        private void HandleLimitSelection(ComboBox comboBox, string limitType, ComboBoxItem? previousItem)
         {
             if (comboBox.SelectedItem is not ComboBoxItem selectedItem)
             {
@@ -151,18 +151,25 @@ namespace TorrentClient
                 return;
             }
 
-            ShowCustomLimitDialog(comboBox, limitType);
+            ShowCustomLimitDialog(comboBox, limitType, previousItem);
         }
 
         /// <summary>
         /// Either outcome ends with a programmatic reselect under the initializing flag, so
         /// reselecting "Custom..." does not reopen this dialog.
         /// </summary>
-        private void ShowCustomLimitDialog(ComboBox comboBox, string limitType)
+        private void ShowCustomLimitDialog(ComboBox comboBox, string limitType, ComboBoxItem? previousItem)
         {
-            // Read before the dialog opens, because "Custom..." is already selected and this
-            // returns the previously stored custom value, or 0 if none exists yet.
-            long currentLimit = GetCurrentLimit(comboBox);
+            // "Custom..." is already selected here, so the earlier rate is read from the item
+            // selected before it: a preset, or else the previously stored custom value (0 if none
+            // exists yet).
+            long currentLimit = long.TryParse(
+                previousItem?.Tag?.ToString(),
+                System.Globalization.NumberStyles.Integer,
+                System.Globalization.CultureInfo.InvariantCulture,
+                out long previousLimit)
+                ? previousLimit
+                : GetCurrentLimit(comboBox);
 
             var dialog = new CustomSpeedLimitWindow(limitType, currentLimit)
             {
