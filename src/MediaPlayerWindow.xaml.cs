@@ -32,6 +32,7 @@ namespace TorrentClient
         private string _currentMediaPath = string.Empty;
         private string? _activeTempPlaybackPath;        // Normalized / transcoded temp playback file
         private bool _attemptedFallbackForCurrentTrack;
+        private int _loadVersion;                       // Raised by each load and on close; an older load sees it stale
 
         // Folder playlist state management
         private List<string> _folderPlaylist = new List<string>();
@@ -145,14 +146,18 @@ namespace TorrentClient
         {
             try
             {
-                // Any running SoundPlayer and the previous temp file are released before the new
-                // track's state is set, so nothing from the old track keeps playing or stays on
-                // disk.
+                // Any running SoundPlayer, the media element's hold on the previous temp file, and
+                // that file are released before the new track's state is set, so nothing from the
+                // old track keeps playing or stays on disk.
+                int loadVersion = ++_loadVersion;
                 StopNativeWavFallback();
+                VideoPlayer.Stop();
+                VideoPlayer.Close();
                 CleanupTempPlaybackFile();
 
                 _currentMediaPath = filePath;
                 _attemptedFallbackForCurrentTrack = false;
+                _nativeWavDuration = TimeSpan.Zero;
 
                 UpdateHeaderForCurrentTrack(customTitle);
                 ErrorOverlayBorder.Visibility = Visibility.Collapsed;
@@ -182,6 +187,13 @@ namespace TorrentClient
                     // Parsing runs off the UI thread because it reads the whole file into memory.
                     // If it fails, the original path is played unchanged.
                     var normalized = await Task.Run(() => TryNormalizeStudioWavToTempFile(_currentMediaPath));
+                    // A newer load, or closing the window, has taken over meanwhile: this track's
+                    // temp file is dropped and nothing is played.
+                    if (loadVersion != _loadVersion)
+                    {
+                        try { if (normalized.Path != null) File.Delete(normalized.Path); } catch { }
+                        return;
+                    }
                     if (!string.IsNullOrWhiteSpace(normalized.Path) && File.Exists(normalized.Path))
                     {
                         _activeTempPlaybackPath = normalized.Path;
@@ -546,6 +558,7 @@ namespace TorrentClient
 
         private static async Task<string?> TryTranscodeWithFfmpegAsync(string inputPath)
         {
+            string? tempOut = null;
             try
             {
                 string? ffmpegExe = FindFfmpegExecutable();
@@ -556,7 +569,7 @@ namespace TorrentClient
 
                 bool isAudio = AudioExtensions.Contains(Path.GetExtension(inputPath));
                 string outExt = isAudio ? ".wav" : ".mp4";
-                string tempOut = Path.Combine(tempRoot, $"ffpreview_{Guid.NewGuid():N}{outExt}");
+                tempOut = Path.Combine(tempRoot, $"ffpreview_{Guid.NewGuid():N}{outExt}");
 
                 string[] args = isAudio
                     ? new[] { "-y", "-i", inputPath, "-vn", "-acodec", "pcm_s16le", "-ar", "44100", "-ac", "2", tempOut }
@@ -574,10 +587,13 @@ namespace TorrentClient
                 if (proc == null) return null;
 
                 await proc.WaitForExitAsync();
-                // Outputs of 128 bytes or less count as failed. The exit code is not checked.
-                return File.Exists(tempOut) && new FileInfo(tempOut).Length > 128 ? tempOut : null;
+                // Outputs of 128 bytes or less count as failed, and are deleted below. The exit
+                // code is not checked.
+                if (File.Exists(tempOut) && new FileInfo(tempOut).Length > 128) return tempOut;
             }
-            catch { return null; }
+            catch { }
+            try { if (tempOut != null) File.Delete(tempOut); } catch { }
+            return null;
         }
 
         private static string? FindFfmpegExecutable()
@@ -604,6 +620,7 @@ namespace TorrentClient
         {
             try
             {
+                _loadVersion++;
                 _positionTimer.Stop();
                 StopNativeWavFallback();
                 VideoPlayer.Stop();
@@ -681,17 +698,29 @@ namespace TorrentClient
             {
                 _attemptedFallbackForCurrentTrack = true;
                 PlayerStatusText.Text = "Converting media format for preview...";
+                int loadVersion = _loadVersion;
                 string? ffmpegTemp = await TryTranscodeWithFfmpegAsync(_currentMediaPath);
+                // As after the WAV prepass: a newer load or closing the window makes this
+                // conversion stale.
+                if (loadVersion != _loadVersion)
+                {
+                    try { if (ffmpegTemp != null) File.Delete(ffmpegTemp); } catch { }
+                    return;
+                }
                 if (!string.IsNullOrWhiteSpace(ffmpegTemp) && File.Exists(ffmpegTemp))
                 {
                     // The earlier temp file is deleted before the new path is recorded, so at most
                     // one temp playback file is owned at a time.
                     CleanupTempPlaybackFile();
                     _activeTempPlaybackPath = ffmpegTemp;
-                    // A converted .wav goes to SoundPlayer first. _nativeWavDuration still holds
-                    // the value from the last normalization, or zero, and with zero the timeline
-                    // never ends on its own.
-                    if (ffmpegTemp.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) && TryStartNativeWavPlayerFallback(ffmpegTemp)) return;
+                    // A converted .wav goes to SoundPlayer first. Its duration follows from the
+                    // converter's fixed output of 44100 Hz, 2 channels, 16 bits (176400 bytes a
+                    // second).
+                    if (ffmpegTemp.EndsWith(".wav", StringComparison.OrdinalIgnoreCase))
+                    {
+                        _nativeWavDuration = TimeSpan.FromSeconds(new FileInfo(ffmpegTemp).Length / 176400.0);
+                        if (TryStartNativeWavPlayerFallback(ffmpegTemp)) return;
+                    }
                     StartMediaElementPlayback(ffmpegTemp);
                     return;
                 }
