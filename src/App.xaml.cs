@@ -492,9 +492,12 @@ namespace TorrentClient
                 }
                 catch (IOException)
                 {
+                    // A pipe that cannot be created fails again at once, so the next try waits.
+                    await Task.Delay(TimeSpan.FromSeconds(1));
                 }
                 catch (Exception)
                 {
+                    await Task.Delay(TimeSpan.FromSeconds(1));
                 }
             }
         }

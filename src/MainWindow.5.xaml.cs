@@ -1010,7 +1010,8 @@ namespace TorrentClient
 
         /// <summary>
         /// _isClosing is set before Close(), so OnClosing takes the final shutdown branch instead
-        /// of hiding the window again.
+        /// of hiding the window again. Close is queued rather than called, because this runs
+        /// inside OnClosing, where WPF refuses a nested Close.
         /// </summary>
         private async Task ShutdownAsync()
         {
@@ -1024,7 +1025,7 @@ namespace TorrentClient
                 _trayIcon = null;
             }
 
-            Close();
+            await Dispatcher.InvokeAsync(Close);
         }
     }
 }

@@ -148,7 +148,9 @@ public sealed class BrowserIntegrationService
             CopyNativeHostFilesIfNewer(sourceDir, hostDir);
 
             var targetPath = Path.Combine(hostDir, "AllTorrent.NativeHost.exe");
-            if (!File.Exists(targetPath) && File.Exists(@"E:\Projects\AllTorrentSetup\AllTorrent.NativeHost.exe"))
+            // The developer's setup folder lies outside the app folder, so only a run under the
+            // debugger takes a host from there; an installed copy registers only its own files.
+            if (!File.Exists(targetPath) && Debugger.IsAttached && File.Exists(@"E:\Projects\AllTorrentSetup\AllTorrent.NativeHost.exe"))
                 CopyNativeHostFilesIfNewer(@"E:\Projects\AllTorrentSetup", hostDir);
 
             // Without the host executable no manifest or registry key is written, so browsers are
@@ -369,10 +371,13 @@ public sealed class BrowserIntegrationService
             IEnumerable<string> preferenceFiles;
             try
             {
+                // Listed here, inside the try, because the enumeration is lazy and an unreadable
+                // subfolder throws only when it is walked.
                 preferenceFiles = Directory
                     .EnumerateFiles(profileRoot, "*Preferences", SearchOption.AllDirectories)
                     .Where(p => Path.GetFileName(p).Equals("Preferences", StringComparison.OrdinalIgnoreCase)
-                                || Path.GetFileName(p).Equals("Secure Preferences", StringComparison.OrdinalIgnoreCase));
+                                || Path.GetFileName(p).Equals("Secure Preferences", StringComparison.OrdinalIgnoreCase))
+                    .ToList();
             }
             catch
             {
