@@ -149,6 +149,21 @@ namespace TorrentClient
                     }
                     catch (Exception)
                     {
+                        // A manager the engine already holds is stopped and dropped, as a
+                        // cancelled magnet is, so nothing unlisted keeps running. The saved entry
+                        // stays for the next start.
+                        if (manager != null)
+                        {
+                            try
+                            {
+                                await manager.StopAsync(TimeSpan.FromSeconds(2));
+                                await _torrentService.Engine.RemoveAsync(manager);
+                            }
+                            catch (Exception)
+                            {
+                            }
+                        }
+
                         StatusText.Text = "Could not restore: " + saved.Name;
                     }
                 }

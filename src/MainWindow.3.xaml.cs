@@ -78,10 +78,11 @@ namespace TorrentClient
 
                 core.NavigationStarting += (_, e) =>
                 {
-                    // Only absolute http and https navigations load inside the view. Any other
-                    // scheme is cancelled and passed to OpenAdUrl, which drops it because it is
-                    // not http or https.
-                    if (IsAllowedAdNavigation(e.Uri))
+                    // Only absolute http and https navigations, and the markup of an HTML ad
+                    // (which NavigateToString loads as a data:text/html URI), load inside the
+                    // view. Any other scheme is cancelled and passed to OpenAdUrl, which drops it
+                    // because it is not http or https.
+                    if (IsAllowedAdNavigation(e.Uri) || e.Uri.StartsWith("data:text/html", StringComparison.OrdinalIgnoreCase))
                         return;
 
                     e.Cancel = true;
@@ -221,11 +222,13 @@ namespace TorrentClient
                     else
                     {
                         // When the expected path is missing, the whole download root is searched
-                        // for the same file name ending in the same relative path. A file is
-                        // deleted only when exactly one candidate matches, so an ambiguous name
-                        // deletes nothing.
+                        // for the same relative path inside a folder named after the torrent,
+                        // where a multi-file torrent's files lie, so another download's file of
+                        // the same name never matches. A file is deleted only when exactly one
+                        // candidate matches, so an ambiguous name deletes nothing.
+                        var ownPath = Path.DirectorySeparatorChar + Path.Combine(manager.Name, relativePath);
                         var candidates = Directory.GetFiles(root, Path.GetFileName(relativePath), SearchOption.AllDirectories)
-                            .Where(path => path.EndsWith(relativePath, StringComparison.OrdinalIgnoreCase))
+                            .Where(path => path.EndsWith(ownPath, StringComparison.OrdinalIgnoreCase))
                             .ToList();
 
                         if (candidates.Count == 1)

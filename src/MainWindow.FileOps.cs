@@ -492,6 +492,10 @@ namespace TorrentClient
             }
             catch (Exception ex)
             {
+                // The entry may already be gone from the list, so the list is saved here as well;
+                // otherwise it would come back on the next load.
+                await SaveManagedHttpDownloadsAsync();
+
                 // MessageBox keeps the user informed when something unexpected
                 // prevents the file from being deleted (read-only volume,
                 // AV lock, cross-process handle, etc.).

@@ -756,11 +756,11 @@ namespace TorrentClient
 
             string destinationPath = item.DestinationPath;
 
-            // A bare file name has no directory part, so the general download folder is used
-            // instead.
-            string directory =
-                Path.GetDirectoryName(destinationPath) ??
-                _downloadPath;
+            // A bare file name has no directory part (an empty string, not null), so the general
+            // download folder is used instead.
+            string? directory = Path.GetDirectoryName(destinationPath);
+            if (string.IsNullOrEmpty(directory))
+                directory = _downloadPath;
 
             string fileName = Path.GetFileName(destinationPath);
 

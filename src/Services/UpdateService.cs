@@ -147,6 +147,9 @@ namespace TorrentClient.Services
                 var hash = Convert.ToHexString(await SHA256.HashDataAsync(stream, cancellationToken).ConfigureAwait(false));
                 if (!hash.Equals(update.Sha256.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
+                    // Closed first, because a file still open for reading cannot be deleted on
+                    // Windows.
+                    await stream.DisposeAsync().ConfigureAwait(false);
                     try { File.Delete(targetPath); } catch { }
                     throw new InvalidDataException("Downloaded update failed SHA-256 integrity verification.");
                 }
