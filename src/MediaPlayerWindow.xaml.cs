@@ -254,8 +254,7 @@ namespace TorrentClient
 
                 // The 0.2 s floor keeps the slider Maximum above its Minimum of 0 when the
                 // duration is unknown.
-                double totalSec = Math.Max(0.2, _nativeWavDuration.TotalSeconds);
-                TimelineSlider.Maximum = totalSec;
+                TimelineSlider.Maximum = Math.Max(0.2, _nativeWavDuration.TotalSeconds);
                 TotalTimeText.Text = FormatTime(_nativeWavDuration);
                 _positionTimer.Start();
                 return true;
@@ -323,7 +322,7 @@ namespace TorrentClient
                     // Anything smaller than a 44-byte canonical header is rejected. The upper cap
                     // of 350 MiB keeps the whole-file buffer, and the output buffer sized from it,
                     // bounded.
-                    if (inFs.Length < 44 || inFs.Length > 367001600) return (null, TimeSpan.Zero);
+                    if (inFs.Length < 44 || inFs.Length > 350 * 1024 * 1024) return (null, TimeSpan.Zero);
                     inputBytes = new byte[inFs.Length];
                     int read = 0;
                     while (read < inputBytes.Length)
@@ -351,7 +350,7 @@ namespace TorrentClient
                 // The declared data size can be larger than the bytes actually present, as in a
                 // partly downloaded file, or it can be negative. It is clamped to what remains
                 // after the data offset, so every later slice stays inside the buffer.
-                dataChunkSize = (int)Math.Clamp(dataChunkSize, 0, inputBytes.Length - dataChunkOffset);
+                dataChunkSize = Math.Clamp(dataChunkSize, 0, inputBytes.Length - dataChunkOffset);
 
                 ushort audioFormatTag = BinaryPrimitives.ReadUInt16LittleEndian(fileSpan.Slice(fmtChunkOffset + 0, 2));
                 ushort declaredInChannels = BinaryPrimitives.ReadUInt16LittleEndian(fileSpan.Slice(fmtChunkOffset + 2, 2));
@@ -480,8 +479,8 @@ namespace TorrentClient
                 {
                     case 8:
                         // Unsigned 8-bit PCM spans 0..255 center 128 -> scale up to 16-bit
-                        int unsigned8 = sampleBytes[0] - 128;
-                        return (short)(unsigned8 << 8);
+                        int centered = sampleBytes[0] - 128;
+                        return (short)(centered << 8);
                     case 16:
                         return BinaryPrimitives.ReadInt16LittleEndian(sampleBytes);
                     case 24:
@@ -543,7 +542,7 @@ namespace TorrentClient
 
             // If the chunk walk breaks on a malformed size, the first 512 KiB are scanned byte by
             // byte for the id. This can also match the same four bytes inside unrelated data.
-            int safeScanLimit = Math.Min(wavBytes.Length - 8, 524288);
+            int safeScanLimit = Math.Min(wavBytes.Length - 8, 512 * 1024);
             for (int scanIdx = 12; scanIdx < safeScanLimit; scanIdx++)
             {
                 if (wavBytes[scanIdx] == c0 && wavBytes[scanIdx + 1] == c1 && wavBytes[scanIdx + 2] == c2 && wavBytes[scanIdx + 3] == c3)
@@ -608,7 +607,7 @@ namespace TorrentClient
         {
             if (!string.IsNullOrWhiteSpace(_activeTempPlaybackPath))
             {
-                string pathToDelete = _activeTempPlaybackPath!;
+                string pathToDelete = _activeTempPlaybackPath;
                 _activeTempPlaybackPath = null;
                 try { if (File.Exists(pathToDelete)) File.Delete(pathToDelete); } catch { }
             }
@@ -684,10 +683,10 @@ namespace TorrentClient
         {
             // The normalized temp WAV is preferred over the source. This way the SoundPlayer
             // fallback gets the 16-bit PCM copy when one exists.
-            string routingPath = !string.IsNullOrWhiteSpace(_activeTempPlaybackPath) && File.Exists(_activeTempPlaybackPath)
+            string currentPlaybackPath = !string.IsNullOrWhiteSpace(_activeTempPlaybackPath) && File.Exists(_activeTempPlaybackPath)
                 ? _activeTempPlaybackPath : _currentMediaPath;
 
-            if (routingPath.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) && TryStartNativeWavPlayerFallback(routingPath))
+            if (currentPlaybackPath.EndsWith(".wav", StringComparison.OrdinalIgnoreCase) && TryStartNativeWavPlayerFallback(currentPlaybackPath))
             {
                 return; // Played through the native SoundPlayer instead
             }
@@ -791,9 +790,7 @@ namespace TorrentClient
             // 0, so it wraps to the last track. Example: index 0 with delta -1 and 5 items gives
             // 4.
             _playlistIndex = (_playlistIndex + delta + _folderPlaylist.Count) % _folderPlaylist.Count;
-            string nextPath = _folderPlaylist[_playlistIndex];
-
-            await LoadAndPlayMediaFileAsync(nextPath);
+            await LoadAndPlayMediaFileAsync(_folderPlaylist[_playlistIndex]);
         }
 
         private void PlayPause_Click(object sender, RoutedEventArgs e) => TogglePlayPause();
