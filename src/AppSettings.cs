@@ -54,10 +54,7 @@ namespace TorrentClient
 
                 string json = File.ReadAllText(SettingsFile);
 
-                AppSettings? settings =
-                    JsonSerializer.Deserialize<AppSettings>(json);
-
-                return settings ?? new AppSettings();
+                return JsonSerializer.Deserialize<AppSettings>(json) ?? new AppSettings();
             }
             catch
             {

@@ -544,7 +544,7 @@ namespace TorrentClient
             }
             catch
             {
-                // Normal kullanım sırasında hata oluşursa sessiz geç.
+                // Update-check errors are ignored silently.
             }
         }
         private void ShowUpdateAvailable(UpdateInfo update, string currentVersion)

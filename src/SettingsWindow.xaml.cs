@@ -266,11 +266,6 @@ namespace TorrentClient
                 : 0;
         }
 
-        private static long GetSelectedLimit(ComboBox comboBox)
-        {
-            return GetCurrentLimit(comboBox);
-        }
-
         private void Save_Click(object sender, RoutedEventArgs e)
         {
             if (MaxDownloadsComboBox.SelectedItem is not ComboBoxItem item)
@@ -328,8 +323,8 @@ namespace TorrentClient
                 }
             }
 
-            var selectedDownloadLimit = GetSelectedLimit(DownloadLimitComboBox);
-            var selectedUploadLimit = GetSelectedLimit(UploadLimitComboBox);
+            var selectedDownloadLimit = GetCurrentLimit(DownloadLimitComboBox);
+            var selectedUploadLimit = GetCurrentLimit(UploadLimitComboBox);
 
             // A negative limit rejects the whole save, so no setting is changed at all.
             if (selectedDownloadLimit < 0 || selectedUploadLimit < 0)

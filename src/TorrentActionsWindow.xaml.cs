@@ -258,37 +258,6 @@ namespace TorrentClient
             return 0;
         }
 
-        private static long GetSelectedLimit(ComboBox comboBox)
-        {
-            if (comboBox.SelectedItem is not ComboBoxItem selectedItem)
-            {
-                return 0;
-            }
-
-            string? tag = selectedItem.Tag?.ToString();
-
-            if (string.Equals(tag, "custom", StringComparison.OrdinalIgnoreCase))
-            {
-                if (comboBox.Tag is long customLimit)
-                {
-                    return customLimit;
-                }
-
-                return 0;
-            }
-
-            if (long.TryParse(
-                tag,
-                System.Globalization.NumberStyles.Integer,
-                System.Globalization.CultureInfo.InvariantCulture,
-                out long parsedLimit))
-            {
-                return parsedLimit;
-            }
-
-            return 0;
-        }
-
         private void Start_Click(object sender, RoutedEventArgs e)
         {
             StartRequested?.Invoke(this, EventArgs.Empty);
@@ -319,8 +288,8 @@ namespace TorrentClient
 
         private void ApplySpeedLimits_Click(object sender, RoutedEventArgs e)
         {
-            long downloadLimit = GetSelectedLimit(DownloadLimitComboBox);
-            long uploadLimit = GetSelectedLimit(UploadLimitComboBox);
+            long downloadLimit = GetCurrentLimit(DownloadLimitComboBox);
+            long uploadLimit = GetCurrentLimit(UploadLimitComboBox);
 
             // The rates are only applied by the subscriber; changing a combo box alone changes
             // nothing on the download.

@@ -60,7 +60,7 @@ namespace TorrentClient.Models
 
         public TorrentManager Manager { get; }
 
-        private int _priority = 1; // عادي
+        private int _priority = 1; // Normal
 
         public TorrentItem(TorrentManager manager)
         {
@@ -174,8 +174,8 @@ namespace TorrentClient.Models
             if (totalBytes <= 0)
                 return 0;
 
-            double percent = Math.Clamp(Manager.PartialProgress / 100.0, 0.0, 1.0);
-            return (long)Math.Round(totalBytes * percent);
+            double completedFraction = Math.Clamp(Manager.PartialProgress / 100.0, 0.0, 1.0);
+            return (long)Math.Round(totalBytes * completedFraction);
         }
 
         private static string FormatBytes(long bytes)

@@ -326,7 +326,7 @@ public sealed class BrowserIntegrationService
         }
 
 
-        var enatives = new
+        var manifest = new
         {
             name = NativeHostName,
             description = "AllTorrent Native Messaging Host",
@@ -335,7 +335,7 @@ public sealed class BrowserIntegrationService
             allowed_origins = allowedOrigins.ToArray()
         };
 
-        var json = JsonSerializer.Serialize(enatives, new JsonSerializerOptions { WriteIndented = true });
+        var json = JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true });
         File.WriteAllText(manifestPath, json);
     }
 
