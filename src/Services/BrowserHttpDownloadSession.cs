@@ -14,7 +14,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
     private readonly IReadOnlyList<HlsMediaSegment>? _hlsAudioSegments;
     private readonly Func<Uri, CancellationToken, Task<HttpResponseMessage>>? _hlsSegmentFetcher;
     private readonly bool _isHlsFmp4;
-    private readonly System.Collections.Concurrent.ConcurrentDictionary<Uri, System.Lazy<Task<byte[]>>> _hlsKeyCache = new();
+    private readonly System.Collections.Concurrent.ConcurrentDictionary<Uri, Lazy<Task<byte[]>>> _hlsKeyCache = new();
     private readonly bool _isMultiConnection;
     private readonly Func<long, long?, CancellationToken, Task<HttpResponseMessage>>? _multiChunkFetcher;
     private readonly Uri? _companionAudioUri;
@@ -332,11 +332,11 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 {
                     // Partial progress from the failed parallel attempt is discarded, because the
                     // single request rewrites the whole file from offset 0.
-                    System.Threading.Interlocked.Exchange(ref totalReceived, 0);
+                    Interlocked.Exchange(ref totalReceived, 0);
                     watch.Restart();
                     await DownloadByteRangePartAsync(fileHandle, 0, totalBytes - 1, bytesRead =>
                     {
-                        var current = System.Threading.Interlocked.Add(ref totalReceived, bytesRead);
+                        var current = Interlocked.Add(ref totalReceived, bytesRead);
                         var speed = current / Math.Max(watch.Elapsed.TotalSeconds, 0.001);
                         progress(current, totalBytes, speed);
                     }, cancellationToken).ConfigureAwait(false);
@@ -347,7 +347,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
             var needsDirectTsRemux = DestinationPath.EndsWith(".mkv", StringComparison.OrdinalIgnoreCase) && IsLikelyMpegTsFile(DestinationPath);
             // The bar is pinned at 100% before post-processing so the UI can show a processing
             // state instead of a stalled transfer.
-            if ((((_companionAudioUri != null && _companionAudioFetcher != null) || _companionSubtitleUri != null) || needsDirectTsRemux))
+            if ((_companionAudioUri != null && _companionAudioFetcher != null) || _companionSubtitleUri != null || needsDirectTsRemux)
             {
                 progress(totalBytes, totalBytes, 0);
                 onProcessing?.Invoke();
@@ -420,13 +420,13 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
 
             // Bytes beyond the requested range are dropped, so a server that ignores the range
             // cannot overwrite a neighbouring chunk.
-            var remained = expectedChunkSize - bytesRead;
-            if (remained <= 0)
+            var remaining = expectedChunkSize - bytesRead;
+            if (remaining <= 0)
             {
                 break;
             }
 
-            var writeBytes = count < remained ? (int)count : (int)remained;
+            var writeBytes = count < remaining ? count : (int)remaining;
             await RandomAccess.WriteAsync(fileHandle, buffer.AsMemory(0, writeBytes), startOffset + bytesRead, cancellationToken).ConfigureAwait(false);
             bytesRead += writeBytes;
             onBytesWritten(writeBytes);
@@ -464,8 +464,8 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
 
         // Extract both local video and audio tracks into dedicated .ts buffers
         // and remux them together via ffmpeg to guarantee playable audio sync.
-        var needsTsToMkvRemux = !_isHlsFmp4 || audioCount > 0;
-        var videoPartPath = needsTsToMkvRemux ? DestinationPath + ".video_part.ts" : DestinationPath;
+        var needsRemux = !_isHlsFmp4 || audioCount > 0;
+        var videoPartPath = needsRemux ? DestinationPath + ".video_part.ts" : DestinationPath;
         var tempAudioTsPath = audioCount > 0 ? DestinationPath + ".audio_part.ts" : null;
 
         try
@@ -479,7 +479,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 await DownloadHlsSegmentListToFileAsync(_hlsAudioSegments, tempAudioTsPath, batchSize: 4, state, totalSegments, watch, progress, cancellationToken).ConfigureAwait(false);
             }
 
-            if (needsTsToMkvRemux || _companionSubtitleUri != null)
+            if (needsRemux || _companionSubtitleUri != null)
             {
                 progress(state.Received, state.Received, 0);
                 onProcessing?.Invoke();
@@ -491,7 +491,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 subtitleInputPath = await DownloadCompanionSubtitleAsync(cancellationToken).ConfigureAwait(false);
             }
 
-            if (needsTsToMkvRemux)
+            if (needsRemux)
             {
                 // Merge video + audio + subtitle into a clean playable final container
                 bool merged = await TryRemuxWithFfmpegAsync(videoPartPath, tempAudioTsPath, subtitleInputPath, DestinationPath).ConfigureAwait(false);
@@ -500,8 +500,8 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 if (!merged)
                 {
                     // Fallback: rename video part as-is
-                    if (System.IO.File.Exists(DestinationPath)) System.IO.File.Delete(DestinationPath);
-                    if (System.IO.File.Exists(videoPartPath)) System.IO.File.Move(videoPartPath, DestinationPath);
+                    if (File.Exists(DestinationPath)) File.Delete(DestinationPath);
+                    if (File.Exists(videoPartPath)) File.Move(videoPartPath, DestinationPath);
                 }
                 else
                 {
@@ -520,7 +520,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
         {
             // Deletes part files again on failure or cancel. Deleting a file that is already gone
             // is harmless.
-            if (needsTsToMkvRemux) TryDeleteFile(videoPartPath);
+            if (needsRemux) TryDeleteFile(videoPartPath);
             if (tempAudioTsPath != null) TryDeleteFile(tempAudioTsPath);
             Dispose();
         }
@@ -549,10 +549,10 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
             if (IsPaused)
             {
                 watch.Stop();
-                // This is an estimate of total bytes, not time: average segment size times segment
+                // The total is estimated as the average segment size times the segment
                 // count. For example, 10 MB after 5 of 50 segments gives 100 MB.
-                var eta = state.CompletedSegments > 0 ? (long)((double)state.Received / state.CompletedSegments * totalSegments) : (long?)null;
-                progress(state.Received, eta, 0);
+                var estimatedTotalBytes = state.CompletedSegments > 0 ? (long)((double)state.Received / state.CompletedSegments * totalSegments) : (long?)null;
+                progress(state.Received, estimatedTotalBytes, 0);
                 await WaitWhilePausedAsync(cancellationToken).ConfigureAwait(false);
                 watch.Start();
             }
@@ -566,8 +566,8 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 var segment = segmentList[segmentIndex];
                 // Staggers starts within a batch. With a delay of 85 ms, four segments start at 0,
                 // 85, 170 and 255 ms.
-                var localDelay = offset * state.ThrottleDelayMs;
-                segmentTasks[offset] = DownloadSingleHlsSegmentAsync(segment, segmentIndex, listCount, localDelay, cancellationToken);
+                var staggerDelayMs = offset * state.ThrottleDelayMs;
+                segmentTasks[offset] = DownloadSingleHlsSegmentAsync(segment, segmentIndex, listCount, staggerDelayMs, cancellationToken);
             }
 
             // One failed segment fails the whole batch and so the whole download. Nothing from
@@ -584,9 +584,9 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
                 state.Received += segmentBytes.Length;
                 state.CompletedSegments++;
 
-                var eta = state.CompletedSegments > 0 ? (long)((double)state.Received / state.CompletedSegments * totalSegments) : (long?)null;
+                var estimatedTotalBytes = state.CompletedSegments > 0 ? (long)((double)state.Received / state.CompletedSegments * totalSegments) : (long?)null;
                 var speed = state.Received / Math.Max(watch.Elapsed.TotalSeconds, 0.001);
-                progress(state.Received, eta, speed);
+                progress(state.Received, estimatedTotalBytes, speed);
             }
 
             // Adaptive pacing: each rate-limited batch adds 75 ms, capped at 300; each clean batch
@@ -1061,7 +1061,7 @@ public sealed partial class BrowserHttpDownloadSession : IDisposable
     private async Task<byte[]> GetOrDownloadHlsKeyAsync(Uri keyUri, CancellationToken cancellationToken)
     {
         // The key fetch runs with the token of whichever segment created the cache entry.
-        var lazyTask = _hlsKeyCache.GetOrAdd(keyUri, uri => new System.Lazy<Task<byte[]>>(() => FetchHlsKeyBytesAsync(uri, cancellationToken)));
+        var lazyTask = _hlsKeyCache.GetOrAdd(keyUri, uri => new Lazy<Task<byte[]>>(() => FetchHlsKeyBytesAsync(uri, cancellationToken)));
         try
         {
             return await lazyTask.Value.ConfigureAwait(false);
