@@ -102,15 +102,15 @@ namespace TorrentClient
                             return;
                         }
 
-                        e.DownloadOperation.StateChanged += (s2, e2) =>
+                        e.DownloadOperation.StateChanged += (_, _) =>
                         {
                             if (e.DownloadOperation.State == Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.InProgress)
                             {
-                                // BytesReceived and TotalBytesToReceive are unsigned, so they are
-                                // cast to long. The total is only passed when the server reported
-                                // a size, meaning a value above zero.
+                                // TotalBytesToReceive is unsigned, so it is cast to long. The total
+                                // is only passed when the server reported a size, meaning a value
+                                // above zero.
                                 item.UpdateAllTorrentProgress(
-                                    (long)e.DownloadOperation.BytesReceived,
+                                    e.DownloadOperation.BytesReceived,
                                     e.DownloadOperation.TotalBytesToReceive > 0 ? (long)e.DownloadOperation.TotalBytesToReceive : null,
                                     0);
                             }
@@ -231,7 +231,7 @@ namespace TorrentClient
                             {
                                 case Microsoft.Web.WebView2.Core.CoreWebView2DownloadState.InProgress:
                                     item.UpdateAllTorrentProgress(
-                                        (long)e.DownloadOperation.BytesReceived,
+                                        e.DownloadOperation.BytesReceived,
                                         e.DownloadOperation.TotalBytesToReceive > 0 ? (long)e.DownloadOperation.TotalBytesToReceive : null,
                                         0);
                                     _torrentView?.Refresh();
@@ -245,7 +245,7 @@ namespace TorrentClient
                                     try
                                     {
                                         File.Move(tempWebViewFilePath, destinationPath);
-                                        item.UpdateFromBrowserEvent("complete", prepared.Url, destinationPath, null, null, "complete", null, (long)e.DownloadOperation.BytesReceived, (long)(e.DownloadOperation.TotalBytesToReceive ?? 0));
+                                        item.UpdateFromBrowserEvent("complete", prepared.Url, destinationPath, null, null, "complete", null, e.DownloadOperation.BytesReceived, (long)(e.DownloadOperation.TotalBytesToReceive ?? 0));
                                     }
                                     catch (Exception)
                                     {
@@ -393,9 +393,9 @@ namespace TorrentClient
         {
             // Progress<T> captures the UI SynchronizationContext at construction, so these UI
             // updates run on the dispatcher thread.
-            IProgress<(long R, long? T, double S)> progress = new Progress<(long R, long? T, double S)>(snapshot =>
+            IProgress<(long Received, long? Total, double BytesPerSecond)> progress = new Progress<(long Received, long? Total, double BytesPerSecond)>(snapshot =>
             {
-                item.UpdateAllTorrentProgress(snapshot.R, snapshot.T, snapshot.S);
+                item.UpdateAllTorrentProgress(snapshot.Received, snapshot.Total, snapshot.BytesPerSecond);
                 _torrentView?.Refresh();
                 UpdateBrowserDownloadDetails(item);
             });
@@ -631,11 +631,11 @@ namespace TorrentClient
                             !string.IsNullOrWhiteSpace(item.DestinationPath) &&
                             File.Exists(item.DestinationPath))
                         {
-                            long tempSize = new FileInfo(item.DestinationPath).Length;
+                            long fileSize = new FileInfo(item.DestinationPath).Length;
 
-                            if (!item.TotalBytes.HasValue || tempSize < item.TotalBytes.Value)
+                            if (!item.TotalBytes.HasValue || fileSize < item.TotalBytes.Value)
                             {
-                                downloadedBytes = tempSize;
+                                downloadedBytes = fileSize;
                             }
                         }
 

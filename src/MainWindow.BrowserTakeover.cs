@@ -406,7 +406,6 @@ public partial class MainWindow : Window
 
                 StatusText.Text = $"Connecting to {parsedUri.Host}...";
                 
-                var primaryRequestUrl = !string.IsNullOrWhiteSpace(finalUrl) ? finalUrl! : url;
                 // The original URL serves as the fallback only when a distinct final URL is the
                 // primary.
                 var fallbackRequestUrl = !string.IsNullOrWhiteSpace(finalUrl) ? url : null;
@@ -435,7 +434,7 @@ public partial class MainWindow : Window
                     // Task.Run keeps the connection setup off the UI thread. The 15-second token
                     // cancels both the queued work and the request itself.
                     session = await Task.Run(() => _browserHttpDownloadService.BeginAsync(
-                        primaryRequestUrl,
+                        requestUrl,
                         selectedFolder,
                         referrer,
                         prepareTimeout.Token,
@@ -467,9 +466,9 @@ public partial class MainWindow : Window
                     // browser fallback here. Any other failure falls through with a null session:
                     // the prepared entry is still stored, and Commit retries or uses the embedded
                     // browser.
-                    bool isStreamingOrHls = primaryRequestUrl!.Contains(".m3u8", StringComparison.OrdinalIgnoreCase) ||
-                                            primaryRequestUrl!.Contains(".mpd", StringComparison.OrdinalIgnoreCase) ||
-                                            primaryRequestUrl!.Contains("playlist", StringComparison.OrdinalIgnoreCase) ||
+                    bool isStreamingOrHls = requestUrl.Contains(".m3u8", StringComparison.OrdinalIgnoreCase) ||
+                                            requestUrl.Contains(".mpd", StringComparison.OrdinalIgnoreCase) ||
+                                            requestUrl.Contains("playlist", StringComparison.OrdinalIgnoreCase) ||
                                             selectedFileName.EndsWith(".m3u8", StringComparison.OrdinalIgnoreCase) ||
                                             selectedFileName.EndsWith(".mkv", StringComparison.OrdinalIgnoreCase) ||
                                             selectedFileName.EndsWith(".ts", StringComparison.OrdinalIgnoreCase);
@@ -508,7 +507,7 @@ public partial class MainWindow : Window
 
                     _preparedBrowserDownloads[downloadId] = new PreparedBrowserDownload(
                         session,
-                        primaryRequestUrl!,
+                        requestUrl,
                         fallbackRequestUrl,
                         selectedFolder,
                         selectedFileName,
@@ -586,7 +585,7 @@ public partial class MainWindow : Window
                     prepared.Referrer,
                     retryTimeout.Token,
                     preferredFileName: prepared.FileName,
-                    fallbackRequestUrl: prepared.FinalUrl,
+                    fallbackRequestUrl: prepared.FallbackUrl,
                     cookies: prepared.Cookies,
                     userAgent: prepared.UserAgent,
                     resumeExistingPath: prepared.ResumeExistingPath,
@@ -621,19 +620,19 @@ public partial class MainWindow : Window
                 {
                     // A paused managed item writing to the same destination is reused, so the new
                     // browser id continues that transfer instead of adding a second row.
-                    var transition = _browserDownloads.FirstOrDefault(d =>
+                    var existingPausedItem = _browserDownloads.FirstOrDefault(d =>
                         d.IsManagedByAllTorrent &&
                         !d.IsCompleted &&
                         !d.IsDownloading &&
                         !string.IsNullOrWhiteSpace(d.DestinationPath) &&
                         string.Equals(Path.GetFullPath(d.DestinationPath), Path.GetFullPath(session.DestinationPath), StringComparison.OrdinalIgnoreCase));
 
-                    if (transition != null)
+                    if (existingPausedItem != null)
                     {
                         // Only the id map is rekeyed; the item keeps its place in
                         // _browserDownloads. Its DownloadId property is left as it was.
-                        _browserDownloadsById.Remove(transition.DownloadId);
-                        managedItem = transition;
+                        _browserDownloadsById.Remove(existingPausedItem.DownloadId);
+                        managedItem = existingPausedItem;
                         _browserDownloadsById[downloadId] = managedItem;
 
                         // Progress restarts from the bytes actually on disk. The item's stored

@@ -8,7 +8,7 @@ using Microsoft.Win32;
 using MonoTorrent.Client;
 using TorrentClient.Models;
 using TorrentClient.Services;
-using FileDialog = Microsoft.Win32.OpenFileDialog;
+using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using Path = System.IO.Path;
 using WpfDragDrop = System.Windows.DragDrop;
 using WpfDataFormats = System.Windows.DataFormats;
@@ -51,7 +51,7 @@ namespace TorrentClient
             {
                 try
                 {
-                    await session.RunAsync((r, t, s) => Dispatcher.InvokeAsync(() => item.UpdateAllTorrentProgress(r, t, s)), cancellationToken, () =>
+                    await session.RunAsync((received, total, bytesPerSecond) => Dispatcher.InvokeAsync(() => item.UpdateAllTorrentProgress(received, total, bytesPerSecond)), cancellationToken, () =>
                     {
                         // Fire-and-forget because this callback runs on the session's thread and
                         // must not block it while waiting on the UI.
@@ -94,7 +94,7 @@ namespace TorrentClient
             }
             finally
             {
-                // Refreshes the capsule on every exit path, including when the catch handlers
+                // Refreshes the library counts on every exit path, including when the catch handlers
                 // themselves throw.
                 await Dispatcher.InvokeAsync(() => UpdateLibraryCounts()).Task;
                 lock (_browserTakeoverLock)
@@ -264,7 +264,7 @@ namespace TorrentClient
 
         private async void AddTorrent_Click(object sender, RoutedEventArgs e)
         {
-            var dialog = new FileDialog
+            var dialog = new OpenFileDialog
             {
                 Filter = "Torrent files (*.torrent)|*.torrent",
                 Multiselect = true

@@ -48,7 +48,7 @@ namespace TorrentClient
             // its extension is in the playable list.
             var canPlay = playablePath != null && (item.IsVideoDownload || PlayableMediaExtensions.Contains(Path.GetExtension(playablePath)));
             var play = new MenuItem { Header = "🎬  Play / Preview in AllTorrent", IsEnabled = canPlay };
-            play.Click += (_, _) => { if (playablePath != null) LaunchMediaPlayer(playablePath!, item.Name); };
+            play.Click += (_, _) => { if (playablePath != null) LaunchMediaPlayer(playablePath, item.Name); };
 
             var explorer = new MenuItem { Header = "📂  Show in Explorer", IsEnabled = !string.IsNullOrWhiteSpace(item.DestinationPath) || !string.IsNullOrWhiteSpace(item.FilePath) };
             explorer.Click += (_, _) => OpenFolderLocation_Click(this, new RoutedEventArgs());
@@ -509,8 +509,8 @@ namespace TorrentClient
         }
 
     /// <summary>
-    /// Handlers later in this method act on the grid's current selection, not on the item the menu
-    /// was built for.
+    /// Acts on the grid's current selection, not on the item a context menu was built for, so
+    /// the menus that call it open the selected row's location.
     /// </summary>
     private void OpenFolderLocation_Click(object sender, RoutedEventArgs e)
     {

@@ -31,7 +31,7 @@ using TorrentClient.Services;
 
 namespace TorrentClient
 {
-    public partial class MainWindow : Window, System.Windows.Markup.IComponentConnector, System.Windows.Markup.IStyleConnector
+    public partial class MainWindow : Window
     {
         private async Task LoadWebAdAsync(Grid host, AdSlot ad)
         {
@@ -56,7 +56,7 @@ namespace TorrentClient
                 // environment is created.
                 Directory.CreateDirectory(userDataFolder);
 
-                var environment = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
+                var environment = await CoreWebView2Environment.CreateAsync(
                     userDataFolder: userDataFolder);
 
                 await webView.EnsureCoreWebView2Async(environment);
@@ -188,7 +188,7 @@ namespace TorrentClient
             }
             catch (Exception ex)
             {
-                System.Diagnostics.Debug.WriteLine("Toast notification failed: " + ex.Message);
+                Debug.WriteLine("Toast notification failed: " + ex.Message);
             }
 
             try
@@ -243,7 +243,7 @@ namespace TorrentClient
                 {
                     // Each file is handled on its own, so one failure does not stop the remaining
                     // files from being deleted.
-                    System.Diagnostics.Debug.WriteLine($"Error deleting file: {ex.Message}");
+                    Debug.WriteLine($"Error deleting file: {ex.Message}");
                 }
             }
 
@@ -649,12 +649,12 @@ namespace TorrentClient
                 // lies in 0..999,999,999, so the id lies in -1,000,000,999..-1000. Two adds within
                 // the same tick, or whose ticks differ by a multiple of 1e9, get the same id and
                 // the later one overwrites the dictionary entry.
-                var browserId = -(int)(DateTime.UtcNow.Ticks % 1_000_000_000L) - 1000;
-                var itemModel = new DirectDownloadItem(browserId, url);
+                var downloadId = -(int)(DateTime.UtcNow.Ticks % 1_000_000_000L) - 1000;
+                var itemModel = new DirectDownloadItem(downloadId, url);
 
                 lock (_browserTakeoverLock)
                 {
-                    _browserDownloadsById[browserId] = itemModel;
+                    _browserDownloadsById[downloadId] = itemModel;
                     _browserDownloads.Add(itemModel);
                 }
 
@@ -666,12 +666,12 @@ namespace TorrentClient
                 TorrentGrid.SelectedItem = itemModel;
                 UpdateBrowserDownloadDetails(itemModel);
                 var cts = new CancellationTokenSource();
-                _browserTransferCancellation[browserId] = cts;
+                _browserTransferCancellation[downloadId] = cts;
                 var activeSession = session;
                 // Clearing session hands ownership to RunTakenOverDownloadAsync, so the catch
                 // below never disposes a session that the running transfer is still using.
                 session = null;
-                _ = RunTakenOverDownloadAsync(browserId, itemModel, activeSession, cts.Token);
+                _ = RunTakenOverDownloadAsync(downloadId, itemModel, activeSession, cts.Token);
                 await SaveManagedHttpDownloadsAsync();
             }
             catch (Exception ex)

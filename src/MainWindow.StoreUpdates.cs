@@ -86,7 +86,7 @@ public partial class MainWindow : System.Windows.Window
                 }
             }
         }
-        catch (Exception ex)
+        catch (Exception)
         {
         }
     }

@@ -448,12 +448,12 @@ namespace TorrentClient
             // The folder is created if it does not exist.
             if (string.IsNullOrWhiteSpace(_downloadPath))
             {
-                _downloadPath = System.IO.Path.Combine(
+                _downloadPath = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),
                     "Downloads");
             }
 
-            System.IO.Directory.CreateDirectory(_downloadPath);
+            Directory.CreateDirectory(_downloadPath);
 
             settings.DefaultDownloadFolder = _downloadPath;
 

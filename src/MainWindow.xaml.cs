@@ -264,7 +264,7 @@ namespace TorrentClient
         {
             lock (_browserTakeoverLock)
             {
-                return _preparedBrowserDownloads.Values.FirstOrDefault(p => p.Url == uri || p.FinalUrl == uri);
+                return _preparedBrowserDownloads.Values.FirstOrDefault(p => p.Url == uri || p.FallbackUrl == uri);
             }
         }
 
@@ -501,7 +501,7 @@ namespace TorrentClient
                     // shown below reflects that decision rather than assuming it started.
                     await ProcessQueueAsync();
 
-                    if (manager.State == MonoTorrent.Client.TorrentState.Downloading)
+                    if (manager.State == TorrentState.Downloading)
                         StatusText.Text = "Downloading: " + manager.Name;
                     else
                         StatusText.Text = "Queued: " + manager.Name;
@@ -579,7 +579,7 @@ namespace TorrentClient
                     else
                         httpFailed++;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     httpFailed++;
                     StatusText.Text = "Could not resume: " + httpDownload.Name;
@@ -610,10 +610,10 @@ namespace TorrentClient
                     await Task.Delay(500);
 
                     int downloadingCount = selectedTorrents.Count(item =>
-                        item.Manager.State == MonoTorrent.Client.TorrentState.Downloading);
+                        item.Manager.State == TorrentState.Downloading);
 
                     int errorCount = selectedTorrents.Count(item =>
-                        item.Manager.State == MonoTorrent.Client.TorrentState.Error);
+                        item.Manager.State == TorrentState.Error);
 
                     // Anything neither downloading nor in error is counted as queued, including
                     // torrents that are still starting.
@@ -676,7 +676,7 @@ namespace TorrentClient
 
                     httpPaused++;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     httpFailed++;
                 }
@@ -699,7 +699,7 @@ namespace TorrentClient
 
                     torrentPaused++;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                     torrentFailed++;
                 }
@@ -790,7 +790,7 @@ namespace TorrentClient
 
                 // The run is not awaited; it carries on in the background and listens for this
                 // token, which Stop and Remove cancel.
-                RunTakenOverDownloadAsync(
+                _ = RunTakenOverDownloadAsync(
                     downloadId,
                     item,
                     runningSession,
@@ -866,7 +866,7 @@ namespace TorrentClient
                     httpDownload.PauseAllTorrentTransfer();
                     httpStopped++;
                 }
-                catch (Exception exception)
+                catch (Exception)
                 {
                 }
             }
@@ -1091,7 +1091,7 @@ namespace TorrentClient
 
                 // A stopped manager is not stopped again; other states get up to five seconds
                 // before files are touched.
-                if (manager.State != MonoTorrent.Client.TorrentState.Stopped)
+                if (manager.State != TorrentState.Stopped)
                     await manager.StopAsync(TimeSpan.FromSeconds(5));
 
                 // Files are deleted only when a saved download path is known, and only after the
@@ -1140,7 +1140,7 @@ namespace TorrentClient
 
             StatusText.Text = "Removing: " + torrentName;
 
-            if (manager.State != MonoTorrent.Client.TorrentState.Stopped)
+            if (manager.State != TorrentState.Stopped)
                 await manager.StopAsync(TimeSpan.FromSeconds(5));
 
             if (deleteFiles &&
@@ -1219,12 +1219,7 @@ namespace TorrentClient
         {
             var manager = item.Manager;
 
-            // Size is 0 until metadata arrives, and remaining is clamped so it never goes below
-            // zero.
-            long totalSize = manager.Torrent?.Size ?? 0;
-
             long downloaded = manager.Monitor.DataBytesReceived;
-            long remaining = Math.Max(0, totalSize - downloaded);
 
             long uploaded = manager.Monitor.DataBytesSent;
             // The ratio is uploaded over downloaded, for example 300 MB sent over 150 MB received
@@ -1238,8 +1233,6 @@ namespace TorrentClient
             DetailRemaining.Text = item.Remaining;
             DetailDownloadSpeed.Text = FormatBytes(manager.Monitor.DownloadRate) + "/s";
             DetailUploadSpeed.Text = FormatBytes(manager.Monitor.UploadRate) + "/s";
-            DetailPeers.Text = $"Connected: {manager.OpenConnections}";
-
             DetailPeers.Text =
                 $"Connected: {manager.OpenConnections} | " +
                 $"Uploaded: {FormatBytes(uploaded)} (Ratio: {ratio:0.00})";
