@@ -1,13 +1,9 @@
-using System;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Windows;
 using System.IO.Pipes;
-using System.Threading;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.Activation;

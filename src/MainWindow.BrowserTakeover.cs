@@ -1,24 +1,8 @@
-using System;
-using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Text.Json;
-using System.Text.RegularExpressions;
-using System.Threading;
-using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 
 using System.Windows.Threading;
-using Microsoft.Win32;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Toolkit.Uwp.Notifications;
-using MonoTorrent;
-using MonoTorrent.Client;
-
-using WF = System.Windows.Forms;
 using TorrentClient.Models;
 using TorrentClient.Services;
 using static TorrentClient.Services.BrowserHttpDownloadService;

@@ -1,16 +1,10 @@
-using System.IO;
-using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Threading;
-using Microsoft.Win32;
 using MonoTorrent.Client;
 using TorrentClient.Models;
 using TorrentClient.Services;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 using Path = System.IO.Path;
-using WpfDragDrop = System.Windows.DragDrop;
 using WpfDataFormats = System.Windows.DataFormats;
 using WpfDragDropEffects = System.Windows.DragDropEffects;
 using WpfDragEventArgs = System.Windows.DragEventArgs;

@@ -1,25 +1,11 @@
-using Microsoft.Win32;
-using MonoTorrent;
 using MonoTorrent.Client;
-using System;
-using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Text.Json;
-using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using TorrentClient.Models;
 using TorrentClient.Services;
 

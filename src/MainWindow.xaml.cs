@@ -1,17 +1,9 @@
-using Microsoft.Toolkit.Uwp.Notifications;
-using Microsoft.Win32;
 using MonoTorrent;
-using MonoTorrent.BEncoding;
 using MonoTorrent.Client;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
-using System.Drawing;
 using System.IO;
-using System.Linq;
-using System.Net.Http;
-using System.Text.Json;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Interop;
 using System.Windows.Threading;

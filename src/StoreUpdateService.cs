@@ -1,5 +1,3 @@
-using System.Collections.Generic;
-using System.Threading.Tasks;
 using Windows.Services.Store;
 
 namespace TorrentClient

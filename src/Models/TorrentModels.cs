@@ -1,6 +1,4 @@
 using MonoTorrent.Client;
-using System;
-using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,3 @@
-using System;
-using System.Net.Http;
-using System.Text.Json;
-
 namespace TorrentClient.Services
 {
     /// <summary>

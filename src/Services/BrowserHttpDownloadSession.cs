@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.IO;
 using System.Net.Http;
-using System.Windows;
 
 namespace TorrentClient.Services;
 

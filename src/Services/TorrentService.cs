@@ -1,14 +1,7 @@
-using System;
-using System.Collections.Generic;
 using System.IO;
-using System.Linq;
 using System.Net;
-using System.Threading;
-using System.Threading.Tasks;
 using MonoTorrent;
 using MonoTorrent.Client;
-using MonoTorrent.Streaming;
-using MonoTorrent.Trackers;
 
 namespace TorrentClient.Services
 {

@@ -1,10 +1,7 @@
-using System;
 using System.IO;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading;
-using System.Threading.Tasks;
 
 namespace TorrentClient.Services
 {
